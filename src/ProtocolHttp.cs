@@ -1,0 +1,701 @@
+using System;
+using System.Text;
+using System.Net;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.IO.Compression;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace Lorvolin.Bus.AdminConsole.AcProtocol
+{
+    public partial class ProtocolHttp : StdProtocolCommon
+    {
+        /// <summary>
+        /// HttpPostSendSize is the largest slice, in bytes, written to the request stream per Write
+        /// call in SendSplit.
+        /// </summary>
+        protected enum MaxSize
+        {
+            Dummy = 0,
+            RandLen = 12,
+            HttpPostSendSize = 2048,
+        }
+
+        public enum ContentType
+        {
+            None = 0,
+            BinFile = 1,
+            ZipFile = 2,
+            ZipFileNoContents = 3,
+        }
+
+        public enum EncryptType
+        {
+            None = 0,
+            Base64 = 1,
+            Text = 2,
+        }
+        
+        private string m_strAccept;
+        private string m_strHdrRefer;
+        private string m_strHdrAcceptLang;
+        private string m_strHdrAcceptEncoding;
+        private string m_strHdeConnection;
+        private int m_nRetryCnt;
+        private int m_nRetryInterval;
+
+        /// <summary>
+        /// Constructors that take no timeout use 15000. Any failure during InitMember disposes the
+        /// partly built object before the exception propagates.
+        /// </summary>
+        public ProtocolHttp(IPAddress iPAddr, int nPortNo, string strUser, string strPass) :
+            base(Uri.UriSchemeHttp, iPAddr, nPortNo, 15000, strUser, strPass)
+        {
+            bool bSuccessConstructor = false;
+            try
+            {
+                InitMember();
+                bSuccessConstructor = true;
+            }
+            finally 
+            {
+                if (false == bSuccessConstructor)
+                {
+                    Dispose();
+                }
+            }
+        }
+
+        public ProtocolHttp(int nIP, int nPortNo, string strUser, string strPass) :
+            base(Uri.UriSchemeHttp, nIP, nPortNo, 15000, strUser, strPass)
+        {
+            bool bSuccessConstructor = false;
+            try
+            {
+                InitMember();
+                bSuccessConstructor = true;
+            }
+            finally 
+            {
+                if (false == bSuccessConstructor)
+                {
+                    Dispose();
+                }
+            }
+        }
+
+        public ProtocolHttp(int nIP, int nPortNo, int nTimeout, string strUser, string strPass) :
+            base(Uri.UriSchemeHttp, nIP, nPortNo, nTimeout, strUser, strPass)
+        {
+            bool bSuccessConstructor = false;
+            try
+            {
+                InitMember();
+                bSuccessConstructor = true;
+            }
+            finally
+            {
+                if (false == bSuccessConstructor)
+                {
+                    Dispose();
+                }
+            }
+        }
+
+        public ProtocolHttp(string strHost, int nPortNo, string strUser, string strPass)
+            : base(Uri.UriSchemeHttp, strHost, nPortNo, 15000, strUser, strPass)
+        {
+            bool bSuccessConstructor = false;
+            try
+            {
+                InitMember();
+                // PortNo is taken from the parsed URI, so a port written in strHost wins over
+                // nPortNo.
+                PortNo = m_BaseUri.Port;
+                bSuccessConstructor = true;
+            }
+            finally
+            {
+                if (false == bSuccessConstructor)
+                {
+                    Dispose();
+                }
+            }
+        }
+
+        public ProtocolHttp(string strHost, int nPortNo, int nTimeout, string strUser, string strPass)
+            : base(Uri.UriSchemeHttp, strHost, nPortNo, nTimeout, strUser, strPass)
+        {
+            bool bSuccessConstructor = false;
+            try
+            {
+                InitMember();
+                PortNo = m_BaseUri.Port;
+                bSuccessConstructor = true;
+            }
+            finally
+            {
+                if (false == bSuccessConstructor)
+                {
+                    Dispose();
+                }
+            }
+        }
+
+        public string RequestHeaderAccept
+        {
+            get
+            {
+                return m_strAccept;
+            }
+            set
+            {
+                m_strAccept = value;
+            }
+        }
+
+        public string RequestHeaderReferer
+        {
+            get
+            {
+                return m_strHdrRefer;
+            }
+            set
+            {
+                m_strHdrRefer = value;
+            }
+        }
+
+        public string RequestHeaderAcceptLanguage
+        {
+            get
+            {
+                return m_strHdrAcceptLang;
+            }
+            set
+            {
+                m_strHdrAcceptLang = value;
+            }
+        }
+
+        public string RequestHeaderAcceptEncoding
+        {
+            get
+            {
+                return m_strHdrAcceptEncoding;
+            }
+            set
+            {
+                m_strHdrAcceptEncoding = value;
+            }
+        }
+
+        public string RequestHeaderConnection
+        {
+            get
+            {
+                return m_strHdeConnection;
+            }
+            set
+            {
+                m_strHdeConnection = value;
+            }
+        }
+
+        public string UriText
+        {
+            get
+            {
+                return m_BaseUri.AbsoluteUri;
+            }
+        }
+
+        public int RetryCnt
+        {
+            get
+            {
+                return m_nRetryCnt;
+            }
+            set
+            {
+                m_nRetryCnt = value;
+            }
+        }
+
+        public int RetryInterval
+        {
+            get
+            {
+                return m_nRetryInterval;
+            }
+            set
+            {
+                m_nRetryInterval = value;
+            }
+        }
+
+        /// <summary>
+        /// Raises the process-wide connection limit to 100. This affects every HttpWebRequest in
+        /// the application, so call it once at startup. A failure is logged and reported as false.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool Init()
+        {
+            bool b = true;
+            try
+            {
+                ServicePointManager.DefaultConnectionLimit = 100;
+            }
+            catch (Exception e)
+            {
+                if (null != AcCommon.SharedInstance.AppLog)
+                {
+                    AcCommon.SharedInstance.AppLog.Write(e.ToString());
+                }
+                b = false;
+            }
+            return b;
+        }
+
+        /// <summary>
+        /// Returns the body decoded as UTF-8. strResponse is left unchanged unless the result is
+        /// 200.
+        /// </summary>
+        public int HttpGet(string relPath, ref int httpState, ref string strResponse)
+        {
+            int ret;
+            byte[] bytesRet = null;
+            string strDestPathFile = null;
+            string strPassword = null;
+            bytesRet = null;
+            strDestPathFile = String.Empty;
+            String strStorePath = String.Empty;
+
+            ret = HttpGet(relPath, ref httpState, ref bytesRet, ref strDestPathFile, ref strPassword);
+            if (200 != ret)
+            {
+                return ret;
+            }
+            char[] cArr = System.Text.Encoding.UTF8.GetChars(bytesRet);
+            strResponse = new string(cArr);
+            return 200;
+        }
+
+        /// <summary>
+        /// The body is fetched and decoded but discarded. Only the status is returned.
+        /// </summary>
+        public int HttpGet(string relPath)
+        {
+            int ret;
+            byte[] recvBytes = null;
+            string strDestPathFile = null;
+            int httpState = 0;
+            string strpassword = null;
+
+            recvBytes = null;
+            strDestPathFile = String.Empty;
+            String strStorePath = String.Empty;
+
+            ret = HttpGet(relPath, ref httpState, ref recvBytes, ref strDestPathFile, ref strpassword);
+            if (200 != ret)
+            {
+                return ret;
+            }
+            string sRet = new string(System.Text.Encoding.UTF8.GetChars(recvBytes));
+            return 200;
+        }
+
+        /// <summary>
+        /// nHttpState and strResponse are always filled, even on failure. Every success status is
+        /// returned as 200.
+        /// </summary>
+        public int HttpPost(string strRelPath, ReadOnlyCollection<HttpContent> contentList, ref int nHttpState, ref string strResponse)
+        {
+            WebResult wr = HttpPost(strRelPath, contentList, StdProtocolCommon.ResponseTypes.String);
+            nHttpState = wr.StatusCode;
+            strResponse = wr.ResponseString;
+            if (false == IsSuccess(wr.StatusCode))
+            {
+                return wr.StatusCode;
+            }
+            return 200;
+        }
+
+        public int HttpPost(string relPath, string postDataText, ref int httpState, ref string httpResponseText)
+        {
+            // The trailing semicolon is part of the content type string passed on.
+            return HttpPost(relPath, "text/plain;", postDataText, ref httpState, ref httpResponseText);
+        }
+
+        /// <summary>
+        /// Sets every optional header to empty, which CreateBaseWebRequest treats as "do not send",
+        /// and sets both retry counters to zero.
+        /// </summary>
+        protected void InitMember()
+        {
+            String strSendKindBody, strSendKindBody_removeBoundary, strAccept, strRefer, strAcceptLang, strAcceptEncoding;
+            strSendKindBody =
+            strSendKindBody_removeBoundary =
+            strAccept =
+            strRefer =
+            strAcceptLang =
+            strAcceptEncoding = string.Empty;
+            m_strAccept = strAccept;
+            strRefer = string.Empty;
+            m_strHdrRefer = strRefer;
+            strAcceptLang = string.Empty;
+            m_strHdrAcceptLang = strAcceptLang;
+            strAcceptEncoding = string.Empty;
+            m_strHdrAcceptEncoding = strAcceptEncoding;
+            strSendKindBody = string.Empty;
+            m_strHdeConnection = strSendKindBody;
+            m_nRetryCnt = 0;
+            m_nRetryInterval = 0;
+        }
+
+        /// <summary>
+        /// WebRequest.Create runs outside the try block, so a bad URI or an unsupported scheme
+        /// throws to the caller instead of mapping to 2004. destHttpReq is set even when the later
+        /// setup fails.
+        /// </summary>
+        protected int CreateBaseWebRequest(string HttpUri, int nSendTimeout, ref WebRequest destHttpReq)
+        {
+            int nStatus = 200;
+
+            WebRequest wReq = WebRequest.Create(HttpUri);
+            wReq.Timeout = nSendTimeout;
+            destHttpReq = wReq;
+            // A non-HTTP scheme leaves hReq null, and the first property access is then caught as
+            // 2001.
+            HttpWebRequest hReq = wReq as HttpWebRequest;
+            try
+            {
+                hReq.ReadWriteTimeout = TimeoutRecv;
+                hReq.KeepAlive = false;
+                
+                // ユーザ認証
+                if (!String.IsNullOrEmpty(UserName))
+                {
+                    System.Net.CredentialCache cache = new System.Net.CredentialCache();
+                    cache.Add(hReq.RequestUri, "Basic", new System.Net.NetworkCredential(UserName, Password));
+                    hReq.Credentials = cache;
+                    // PreAuthenticate sends the Basic header on the first request, with no wait
+                    // for a 401 challenge.
+                    hReq.PreAuthenticate = true;
+                }
+                string strAccept = m_strAccept;
+                if (!String.IsNullOrEmpty(strAccept))
+                {
+                    hReq.Accept = m_strAccept;
+                }
+                if (!String.IsNullOrEmpty(m_strHdrRefer))
+                {
+                    hReq.Referer = m_strHdrRefer;
+                }
+                if (!String.IsNullOrEmpty(m_strHdrAcceptLang))
+                {
+                    // This is the header "name:value" form, because Accept-Language has no typed
+                    // property on HttpWebRequest.
+                    hReq.Headers.Add("Accept-Language:" + m_strHdrAcceptLang);
+                }
+                if (!String.IsNullOrEmpty(m_strHdrAcceptEncoding))
+                {
+                    hReq.Headers.Add("Accept-Encoding:" + m_strHdrAcceptEncoding);
+                }
+                if (!String.IsNullOrEmpty(m_strHdeConnection))
+                {
+                    hReq.Connection = m_strHdeConnection;
+                }
+                if (null != Proxy)
+                {
+                    hReq.Proxy = Proxy;
+                }
+            }
+            catch (NotSupportedException)
+            {
+                nStatus = 2004;
+            }
+            catch (ArgumentNullException)
+            {
+                nStatus = 2004;
+            }
+            catch (System.Security.SecurityException)
+            {
+                nStatus = 2007;
+            }
+            catch (UriFormatException)
+            {
+                nStatus = 2004;
+            }
+            catch (Exception)
+            {
+                nStatus = 2001;
+            }
+            return nStatus;
+        }
+
+        /// <summary>
+        /// Builds a Basic authorization value. Example: ("u", "p") gives "Basic dTpw". Characters
+        /// outside ASCII in the user name or password become '?'.
+        /// </summary>
+        protected static string CreateAuthorizationBasicAccountString(string userName, string password)
+        {
+            string strUserPass, szBase64Text;
+            strUserPass = userName + ":" + password;
+            szBase64Text = Convert.ToBase64String(Encoding.ASCII.GetBytes(strUserPass));
+            return string.Format(null, "{0:s} {1:s}", new object[] { "Basic", szBase64Text });
+        }
+
+        /// <summary>
+        /// Builds the multipart part header, ending with the blank line that separates it from the
+        /// body. File types put ContentData into filename="". An unknown ContentType, or a null
+        /// part, gives an empty string.
+        /// </summary>
+        protected static string CretaeContentHeaderText(HttpContent httpCont)
+        {
+            if (null == httpCont)
+            {
+                return string.Empty;
+            }
+            StringBuilder strContHeader = new StringBuilder();
+            if (ContentType.None == httpCont.ContentType)
+            {
+                strContHeader.Append(string.Format(null, "Content-Disposition: form-data; name=\"{0:s}\"{1:s}",
+                    new object[] { httpCont.ContentName, "\r\n" }));
+            }
+            else if ((ContentType.BinFile == httpCont.ContentType) ||
+                    (ContentType.ZipFile == httpCont.ContentType) || (ContentType.ZipFileNoContents == httpCont.ContentType))
+            {
+                strContHeader.Append(string.Format(null, "Content-Disposition: form-data; name=\"{0:s}\"; filename=\"{1:s}\"{2:s}",
+                    new object[] { httpCont.ContentName, httpCont.ContentData, "\r\n" }));
+            }
+            else
+            {
+                return string.Empty;
+            }
+
+            if (ContentType.BinFile == httpCont.ContentType)
+            {
+                if (EncryptType.None == httpCont.EncryptType)
+                {
+                    strContHeader.Append("Content-Type: application/octet-stream");
+                }
+                else if (EncryptType.Base64 == httpCont.EncryptType)
+                {
+                    strContHeader.Append("Content-Transfer-Encoding: base64");
+                }
+                else if (EncryptType.Text == httpCont.EncryptType)
+                {
+                    strContHeader.Append("Content-Type: text/plain");
+                }
+                // These are two CRLFs: one ends the Content-Type line and one is the blank line
+                // before the part body.
+                strContHeader.Append("\r\n");
+                strContHeader.Append("\r\n");
+            }
+            else
+            {
+                if ((ContentType.ZipFile != httpCont.ContentType) && (ContentType.ZipFileNoContents != httpCont.ContentType))
+                {
+                    // A plain form field has no Content-Type, so one CRLF here closes the header
+                    // block.
+                    strContHeader.Append("\r\n");
+                }
+                else
+                {
+                    if (EncryptType.None == httpCont.EncryptType)
+                    {
+                        strContHeader.Append("Content-Type: application/x-gzip-compressed");
+                    }
+                    else
+                    {
+                        if (EncryptType.Base64 == httpCont.EncryptType)
+                        {
+                            strContHeader.Append("Content-Transfer-Encoding: base64");
+                        }
+                    }
+                    strContHeader.Append("\r\n");
+                    strContHeader.Append("\r\n");
+                }
+            }
+            return strContHeader.ToString();
+        }
+
+        /// <summary>
+        /// A null or empty string counts as success with nothing written.
+        /// </summary>
+        protected int SendSplit(HttpWebRequest reqHttp, Stream httpFileStream, string sendData, ref int nHttpState, ref string strResponse)
+        {
+            const bool c_notNullOrEmpty = true;
+            if ((string.IsNullOrEmpty(sendData) == c_notNullOrEmpty))
+            {
+                return 200;
+            }
+            else
+            {
+                return SendSplit(reqHttp, httpFileStream, ((char[])sendData.ToCharArray()), ref nHttpState, ref strResponse);
+            }
+        }
+
+        /// <summary>
+        /// Writes sendData to the stream in slices of up to 2048 bytes. Example: 5000 bytes go out
+        /// as 2048, 2048 and 904. Null arguments return 2002, and write failures map to 2000
+        /// through 2012.
+        /// </summary>
+        protected int SendSplit(HttpWebRequest reqHttp, Stream httpFileStream, byte[] sendData, ref int nHttpState, ref string strResponse)
+        {
+            if ((null != reqHttp) && (null != sendData) && (null != httpFileStream))
+            {
+                int nPosition = 0;
+                int nHttpPostSendSize, nDataLen;
+                HttpWebResponse httpResCode;
+
+                int nRetCode = 200;
+
+                try
+                {
+                    nDataLen = sendData.Length;
+                    while ((int)nPosition < nDataLen)
+                    {
+                        if ((nPosition + (int)MaxSize.HttpPostSendSize) >= nDataLen)
+                        {
+                            nHttpPostSendSize = nDataLen - nPosition;
+                        }
+                        else
+                        {
+                            nHttpPostSendSize = (int)MaxSize.HttpPostSendSize;
+                        }
+                        httpFileStream.Write(sendData, nPosition, nHttpPostSendSize);
+                        nPosition = nHttpPostSendSize + nPosition;
+                    }
+                }
+                catch (ObjectDisposedException ode)
+                {
+                    WriteLog(reqHttp.RequestUri, ode);
+                    nRetCode = 2012;
+                }
+                catch (NotSupportedException nse)
+                {
+                    WriteLog(reqHttp.RequestUri, nse);
+                    nRetCode = 2008;
+                }
+                catch (IOException ioe)
+                {
+                    WriteLog(reqHttp.RequestUri, ioe);
+                    nRetCode = 2006;
+                }
+                catch (WebException we)
+                {
+                    WriteLog(reqHttp.RequestUri, we);
+                    nRetCode = GetProtocolStatusCode(we.Response);
+                    nHttpState = nRetCode;
+                    // 2001 from GetProtocolStatusCode means no HTTP status was available. A
+                    // timeout becomes 14, and other failures report the WebExceptionStatus number.
+                    if (nRetCode == 2001)
+                    {
+                        if (WebExceptionStatus.Timeout == we.Status)
+                        {
+                            nRetCode = 14;
+                        }
+                        else
+                        {
+                            nRetCode = (int)we.Status;
+                        }
+                    }
+                    if (null != reqHttp)
+                    {
+                        // GetResponse inside the handler can throw again, and that exception is
+                        // not caught here.
+                        httpResCode = (HttpWebResponse)reqHttp.GetResponse();
+                        strResponse = GetProtocolResponseText(httpResCode);
+                        nHttpState = GetProtocolStatusCode(httpResCode);
+                    }
+                }
+                catch (SystemException se)
+                {
+                    WriteLog(reqHttp.RequestUri, se);
+                    nRetCode = 2000;
+                }
+
+                return nRetCode;
+            }
+            return 2002;
+        }
+
+        protected int SendSplit(HttpWebRequest reqHttp, Stream httpFileStream, char[] sendData, ref int nHttpState, ref string strResponse)
+        {
+            if (null == sendData)
+            {
+                return 2002;
+            }
+
+            int nDataLen = sendData.Length;
+            byte[] bcBody = new byte[nDataLen];
+            int nPosition = 0;
+            if (0 < nDataLen)
+            {
+                do
+                {
+                    // Each char is cut to its low byte, so only Latin-1 text is kept intact.
+                    bcBody[nPosition] = (byte)sendData[nPosition];
+                    ++nPosition;
+                } while (nPosition < nDataLen);
+            }
+            return SendSplit(reqHttp, httpFileStream, bcBody, ref nHttpState, ref strResponse);
+        }
+
+        /// <summary>
+        /// Dispatches on the exact runtime type. Any type other than char[], byte[] or string
+        /// returns 2002.
+        /// </summary>
+        protected int SendSplit(HttpWebRequest reqHttp, Stream httpFileStream, object sendData, ref int nHttpState, ref string strResponse)
+        {
+            if (null == sendData)
+            {
+                return 2002;
+            }
+            if (typeof(char[]) == sendData.GetType())
+            {
+                return SendSplit(reqHttp, httpFileStream, (char[])sendData, ref nHttpState, ref strResponse);
+            }
+            else if (typeof(byte[]) == sendData.GetType())
+            {
+                return SendSplit(reqHttp, httpFileStream, (byte[])sendData, ref nHttpState, ref strResponse);
+            }
+            else if (typeof(String) == sendData.GetType())
+            {
+                return SendSplit(reqHttp, httpFileStream, (string)sendData, ref nHttpState, ref strResponse);
+            }
+            else
+            {
+                return 2002;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Holds one multipart part without changing it after construction. ContentData holds the value
+    /// or file name that CretaeContentHeaderText writes into the part header.
+    /// </summary>
+    public class HttpContent
+    {
+        private ProtocolHttp.ContentType m_contentType;
+        private string m_strContentName;
+        private object m_ContentData;
+        private ProtocolHttp.EncryptType m_EncryptType;
+
+        public ProtocolHttp.ContentType ContentType { get { return m_contentType; } }
+        public string ContentName { get { return m_strContentName; } }
+        public object ContentData { get { return m_ContentData; } }
+        public ProtocolHttp.EncryptType EncryptType { get { return m_EncryptType; } }
+
+        public HttpContent(ProtocolHttp.ContentType contentType, string strContentName, object contentData, ProtocolHttp.EncryptType encryptType)
+        {
+            m_contentType = contentType;
+            m_strContentName = strContentName;
+            m_ContentData = contentData;
+            m_EncryptType = encryptType;
+        }
+    }
+}

@@ -1,0 +1,356 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Net.Sockets;
+using System.ServiceProcess;
+using Lorvolin.Bus.AdminConsole.AcCommon;
+
+
+namespace Lorvolin.Bus.AdminConsole.AcProtocol
+{
+    /// <summary>
+    /// NTPサーバーから時刻情報を取得
+    /// </summary>
+    public partial class ProtocolNTP : StdProtocolCommon
+    {
+        public enum eMaxSize
+        {
+            Dummy   = 0,
+            TTL     = 32,
+            RECV_SZ = 240,
+        }
+
+        public enum ePort
+        {
+            Dummy = 0,
+            SEND = 123,
+            RECV = 123,
+        }
+
+        public enum eTimeout
+        {
+            Dummy = 0,
+            SEND = 1000,       // milli sec.
+            RECV = 1000,       // milli sec.
+        };
+
+        // True := I have stopped W32Time service this program.  False := No W32Time service this program.
+        //         Term() restarts service stopped by this program.
+        bool            m_bStopedWin32TimeService;
+        //--------------------------------------------------------------------------------
+
+                            
+        //--------------------
+        // Public methods.
+        //--------------------
+        //--------------------------------------------------------------------------------
+
+
+        /// <summary>
+        /// Conctructor.
+        /// </summary>
+        ///
+        /// <param name="nNicNo">
+        /// NIC no methods use. (1:=Primary NIC.   2:=Secondary NIC)
+        /// </param>
+        ///
+        public ProtocolNTP(int nNicNo)
+        {
+            try
+            {
+                NicNo = nNicNo;
+            }
+            catch
+            {
+                base.Dispose(true);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Conctructor.
+        /// </summary>
+        ///
+        /// <remarks>
+        /// Nic No to use is stored in SharedData.UseNicNo.
+        /// </remarks>
+        public ProtocolNTP()
+        {
+            try
+            {
+                NicNo = AcCommon.SharedInstance.UseNicNo;
+            }
+            catch
+            {
+                base.Dispose(true);
+                throw;
+            }
+        }
+
+        /// <summary>
+        ///  Stop w32time system service and open RECV port.
+        /// </summary>
+        /// <returns>
+        /// Int32 value. 200 := Success.
+        /// </returns>
+        /// <remarks>
+        /// Please call pair include Term().
+        /// </remarks>
+        public int Init()
+        {
+            int nRetCode;
+
+            // An existing socket means Init already succeeded, so the service check and socket
+            // setup are skipped.
+            if (null != SocketObj)
+            {
+                return (200);
+            }
+
+
+            m_bStopedWin32TimeService   =   false;
+
+            ServiceController   scWin32Time = new ServiceController();
+
+            // Stop windows system time service. (Launch automatically this)
+            scWin32Time.ServiceName = "W32Time";
+            // A stopping or stopped service is left alone and the flag stays false, so Term will
+            // not start it.
+            if (ServiceControllerStatus.Stopped != scWin32Time.Status
+             && ServiceControllerStatus.StopPending != scWin32Time.Status)
+            {
+                try
+                {
+                    if (false == scWin32Time.CanStop)
+                    {
+                        // Returns 2030 when the service cannot be stopped, before any socket is
+                        // opened.
+                        return (2030);
+                    }
+
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    // In current context process right.
+                    m_strLastOsErr = ex.Message;
+                    return (2030);
+                }
+
+                try
+                {
+                    // Stop only sends the request and does not wait for the Stopped state, so port
+                    // 123 may still be in use when the socket opens.
+                    scWin32Time.Stop();
+                    m_bStopedWin32TimeService   =   true;
+                }
+                catch (System.ComponentModel.Win32Exception ex)
+                {
+                    // In current context process right.
+                    m_strLastOsErr = ex.Message;
+                    return (2030);
+                }
+                catch (System.InvalidOperationException ex)
+                {
+                    // Time service has disappeared or not enough right
+                    m_strLastOsErr = ex.Message;
+                    return (2030);
+                }
+            }
+
+            // Open send recv.   client.
+            nRetCode = InitProtocol((int)SocketType.Dgram,
+                                    (int)ProtocolType.Udp, 
+                                        (int)ePort.RECV,
+                                            (int)eMaxSize.RECV_SZ,
+                                                false             );
+            // On failure the service may already be stopped and the flag set; Term restarts it and
+            // releases any socket.
+            if (200 != nRetCode)
+            {
+                // Term() surely releases socket is genereted by this time.
+                //      Therefore excessive processing using term() is not done.
+                return (nRetCode);
+            }
+
+            return (200);
+        }
+        //-------------------- Init
+
+        /// <summary>
+        /// Restart by this method service stopped by Init() method.
+        /// </summary>
+        public void Term()
+        {
+            const bool                  DO_STOP_SERVICE = true;
+
+            // The socket is closed before the service is restarted so W32Time can bind port 123
+            // again.
+            TermProtocol();
+
+            if (DO_STOP_SERVICE == m_bStopedWin32TimeService)
+            {
+                ServiceController   scWin32Time = new ServiceController();
+
+                scWin32Time.ServiceName = "W32Time";
+
+                // Start is tried only from Stopped; a service still stopping is not restarted.
+                if (ServiceControllerStatus.Stopped == scWin32Time.Status)
+                {
+                    try
+                    {
+                        scWin32Time.Start();
+                    }
+                    catch (System.ComponentModel.Win32Exception ex)
+                    {
+                        // In current context process right.
+                        m_strLastOsErr = ex.Message;
+                    }
+                    catch (System.InvalidOperationException ex)
+                    {
+                        // Time service has diasappeared or not enough right.
+                        m_strLastOsErr = ex.Message;
+                    }
+                }
+            }
+        }
+
+        //--------------------------------------------------------------------------------
+        /// <summary>
+        /// TellMeTime : get time information timeInfo(ref parameter) from NTP server
+        /// ref   :LI 2bit : 0=No warning, 1=the last manute has 61 seconds, 2=last_minute having 59 seconds, 3 = alarm or the unsynchronized state. 
+        /// ref   :VN 2bit : VN represents the NTP version.
+        /// </summary>
+        ///
+        /// <param name="strHostName">
+        /// NTPサーバーのホスト名
+        /// </param>
+        ///
+        /// <param name="pTimeInfo">
+        /// 取得格納パラメータの参照渡し
+        /// </param>
+        ///
+        /// <returns>
+        /// Int32. Return value. 200 := Success.
+        /// </returns>
+        /// 
+        public int RequestTimeInfo(string strHostName, ref TimeInfo pTimeInfo)
+        {
+            int nIpAddrV4 = GetIPv4AddrByHost(strHostName);
+            return (RequestTimeInfo( nIpAddrV4, ref pTimeInfo));
+        }
+        
+        public int CheckStartedNtpServer(string hostName)
+        {
+            int nRetCode;
+
+            int nIpAddrV4 = GetIPv4AddrByHost(hostName);
+            
+            TimeInfo timeInfoWk = null;
+            nRetCode = RequestTimeInfo(nIpAddrV4, ref timeInfoWk);
+            // On failure timeInfoWk may stay null, so LI is read only after a 200 result.
+            if (200 == nRetCode)
+            {
+                // Leap indicator 3 means the server answers but is not synchronized, reported as
+                // 2029.
+                if ((int)TimeInfo.eLIs.AlarmCondion == timeInfoWk.LI)
+                {
+                    // not synchronized with time information yet.
+                    nRetCode = 2029;
+                }
+                else
+                {
+                    nRetCode = 200;
+                }
+            }
+
+            return (nRetCode);
+        }
+
+
+        public int CheckStartedNtpServer(int ntpServerIpAddress)
+        {
+            int nRetCode;
+           
+            TimeInfo timeInfoWk = null;
+            nRetCode = RequestTimeInfo(ntpServerIpAddress , ref timeInfoWk);
+            if (200 != nRetCode)
+            {
+                return (nRetCode);
+            }
+
+            if ((int)TimeInfo.eLIs.AlarmCondion == timeInfoWk.LI)
+            {
+                // not synchronized with time information yet.
+                nRetCode = 2029;
+            }
+            else
+            {
+                nRetCode = 200;
+            }
+
+            return (nRetCode);
+        }
+
+        protected override
+        int InitProtocol(   int     nSocketType
+                           ,int     nProtocolType
+                           ,int     nRecvPortNo
+                           ,int     nMaxRecvPacketSize
+                           ,bool    bEnableRecvBroadcast
+                            )
+        {
+            int nRetCode = base.InitProtocol(        nSocketType
+                                                    ,nProtocolType
+                                                    ,nRecvPortNo
+                                                    ,nMaxRecvPacketSize
+                                                    ,bEnableRecvBroadcast
+                                                );
+            if (200 != nRetCode)
+            {
+                return (nRetCode);
+            }
+
+            try
+            {
+                TimeoutSend = (int)eTimeout.SEND;
+                // Both directions wait at most 1000 ms, so an unreachable server fails in about a
+                // second.
+                TimeoutRecv = (int)eTimeout.RECV;
+
+                // Need this, when you are going to call this method frequently.
+                SocketObj.SetSocketOption(SocketOptionLevel.Socket
+                                    , SocketOptionName.ReuseAddress
+                                    , (int)eMaxSize.TTL
+                                            );
+            }
+            catch (Exception    e)
+            {
+                m_strLastOsErr = e.Message;
+                return (2017);
+            }
+
+            return (200);
+        }
+
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                try
+                {
+                    // Term runs first so a stopped W32Time is restarted, and base disposal runs in
+                    // finally even if Term throws.
+                    Term();
+                }
+                finally
+                {
+                    base.Dispose(true);
+                }
+
+                return;
+            }
+            base.Dispose(false);
+        }
+
+    }
+}
