@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+
+namespace Lorvolin.Bus.AdminConsole.AcCommon
+{
+    /// <summary>
+    /// アプリケーション共通の設定
+    /// </summary>
+    public static class SharedInstance
+    {
+        // ログ出力先
+        private static AppLog m_pAppLog = new AppLog();
+        // ログ出力の有無
+        private static bool m_bEnableLog = false;
+        // 設定ファイルのフォルダ(既定はアセンブリのフォルダ)
+        private static string m_strDataPath = Path.GetDirectoryName(typeof(SharedInstance).Assembly.Location);
+        // 使用するNIC番号
+        private static int m_nUseNicNo = 0;
+
+        public static AppLog AppLog
+        {
+            get { return m_pAppLog; }
+            set { m_pAppLog = value; }
+        }
+
+        public static bool EnableLog
+        {
+            get { return m_bEnableLog; }
+            set { m_bEnableLog = value; }
+        }
+
+        public static string DataPath
+        {
+            get { return m_strDataPath; }
+            set { m_strDataPath = value; }
+        }
+
+        public static string FileNameAdminConsoleConfig
+        {
+            get { return "AdminConsoleConfig.xml"; }
+        }
+
+        public static int UseNicNo
+        {
+            get { return m_nUseNicNo; }
+            set { m_nUseNicNo = value; }
+        }
+    }
+}

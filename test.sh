@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Installs what the build and the tests need (Debian packages), builds, and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")"
+SUDO=""; [ "$(id -u)" = 0 ] || SUDO="sudo"
+PKGS="mono-complete libgdiplus iproute2"
+if ! dpkg -s $PKGS >/dev/null 2>&1; then
+    $SUDO apt-get update -qq
+    DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq $PKGS
+fi
+export PATH="$PWD/stubs:$PATH"
+dotnet build src/AcProtocol.csproj
+dotnet test tests/AcProtocol.Tests.csproj
