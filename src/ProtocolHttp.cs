@@ -110,9 +110,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             try
             {
                 InitMember();
-                // PortNo is taken from the parsed URI, so a port written in strHost wins over
-                // nPortNo.
-                PortNo = m_BaseUri.Port;
+                // A port written in strHost wins over nPortNo; without one, nPortNo holds.
+                PortNo = m_BaseUri.IsDefaultPort ? nPortNo : m_BaseUri.Port;
                 bSuccessConstructor = true;
             }
             finally
@@ -131,7 +130,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             try
             {
                 InitMember();
-                PortNo = m_BaseUri.Port;
+                PortNo = m_BaseUri.IsDefaultPort ? nPortNo : m_BaseUri.Port;
                 bSuccessConstructor = true;
             }
             finally
@@ -326,6 +325,180 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             // The trailing semicolon is part of the content type string passed on.
             return HttpPost(relPath, "text/plain;", postDataText, ref httpState, ref httpResponseText);
+        }
+
+        /// <summary>
+        /// GETでrelPathの内容を取得する。strDestPathFileが指定されていれば内容をそのファイルにも書き込む。
+        /// 失敗した要求はRetryCnt回までRetryInterval(ms)間隔で再試行する。2xxは200を返す。
+        /// </summary>
+        public int HttpGet(string relPath, ref int httpState, ref byte[] body, ref string strDestPathFile, ref string strPassword)
+        {
+            int ret = 2001;
+            for (int nTry = 0; nTry <= m_nRetryCnt; nTry++)
+            {
+                if (0 < nTry)
+                {
+                    Thread.Sleep(m_nRetryInterval);
+                }
+                WebRequest webReq = null;
+                ret = CreateBaseWebRequest(CreateRequestUri(relPath), TimeoutSend, ref webReq);
+                if (200 != ret)
+                {
+                    continue;
+                }
+                WebResult wr = null;
+                ret = SendRequest(webReq, ResponseTypes.ByteArray, ref wr);
+                if (null != wr)
+                {
+                    httpState = wr.StatusCode;
+                }
+                if (IsSuccess(ret))
+                {
+                    body = wr.ResponseByteArray;
+                    break;
+                }
+            }
+            if (false == IsSuccess(ret))
+            {
+                return ret;
+            }
+            if (!String.IsNullOrEmpty(strDestPathFile))
+            {
+                try
+                {
+                    File.WriteAllBytes(strDestPathFile, body);
+                }
+                catch (Exception ex)
+                {
+                    m_strLastOsErr = ex.Message;
+                    return 2006;
+                }
+            }
+            return 200;
+        }
+
+        /// <summary>
+        /// multipart/form-dataでPOSTする。応答はresTypeの形式でWebResultに入る。
+        /// </summary>
+        public WebResult HttpPost(string relPath, ReadOnlyCollection<HttpContent> contentList, ResponseTypes resType)
+        {
+            WebRequest webReq = null;
+            int ret = CreateBaseWebRequest(CreateRequestUri(relPath), TimeoutSend, ref webReq);
+            if (200 != ret)
+            {
+                return new WebResult(ret);
+            }
+            string strBoundary = CreateRandString((int)MaxSize.RandLen);
+            MemoryStream body = new MemoryStream();
+            try
+            {
+                foreach (HttpContent httpCont in contentList)
+                {
+                    WriteText(body, "--" + strBoundary + "\r\n" + CretaeContentHeaderText(httpCont));
+                    if (ContentType.None == httpCont.ContentType)
+                    {
+                        WriteText(body, Convert.ToString(httpCont.ContentData));
+                    }
+                    else if (ContentType.ZipFileNoContents != httpCont.ContentType)
+                    {
+                        byte[] fileData = File.ReadAllBytes((string)httpCont.ContentData);
+                        if (EncryptType.Base64 == httpCont.EncryptType)
+                        {
+                            WriteText(body, Convert.ToBase64String(fileData));
+                        }
+                        else
+                        {
+                            body.Write(fileData, 0, fileData.Length);
+                        }
+                    }
+                    WriteText(body, "\r\n");
+                }
+                WriteText(body, "--" + strBoundary + "--\r\n");
+            }
+            catch (Exception ex)
+            {
+                m_strLastOsErr = ex.Message;
+                return new WebResult((ex is IOException) ? 2006 : 2002);
+            }
+
+            HttpWebRequest hReq = (HttpWebRequest)webReq;
+            hReq.Method = "POST";
+            hReq.ContentType = "multipart/form-data; boundary=" + strBoundary;
+            int nHttpState = 0;
+            string strResponse = null;
+            ret = SendBody(hReq, body.ToArray(), ref nHttpState, ref strResponse);
+            if (false == IsSuccess(ret))
+            {
+                return new WebResult(ret);
+            }
+            WebResult wr = null;
+            ret = SendRequest(hReq, resType, ref wr);
+            return (null == wr) ? new WebResult(ret) : wr;
+        }
+
+        /// <summary>
+        /// contentTypeのテキストをPOSTする。2xxは200を返す。
+        /// </summary>
+        public int HttpPost(string relPath, string contentType, string text, ref int httpState, ref string responseText)
+        {
+            WebRequest webReq = null;
+            int ret = CreateBaseWebRequest(CreateRequestUri(relPath), TimeoutSend, ref webReq);
+            if (200 != ret)
+            {
+                return ret;
+            }
+            HttpWebRequest hReq = (HttpWebRequest)webReq;
+            hReq.Method = "POST";
+            hReq.ContentType = contentType;
+            ret = SendBody(hReq, (null == text) ? string.Empty : text, ref httpState, ref responseText);
+            if (false == IsSuccess(ret))
+            {
+                return ret;
+            }
+            WebResult wr = null;
+            ret = SendRequest(hReq, ResponseTypes.String, ref wr);
+            if (null != wr)
+            {
+                httpState = wr.StatusCode;
+                responseText = wr.ResponseString;
+            }
+            return IsSuccess(ret) ? 200 : ret;
+        }
+
+        // http://<host>:<PortNo>/<relPath>
+        private string CreateRequestUri(string relPath)
+        {
+            return m_BaseUri.Scheme + Uri.SchemeDelimiter + m_BaseUri.Host + ":" + PortNo + "/" + relPath.TrimStart('/');
+        }
+
+        private static void WriteText(Stream stm, string strText)
+        {
+            byte[] data = Encoding.UTF8.GetBytes(strText);
+            stm.Write(data, 0, data.Length);
+        }
+
+        // 要求本文(byte[]またはstring)をSendSplitで書き込む
+        private int SendBody(HttpWebRequest hReq, object sendData, ref int nHttpState, ref string strResponse)
+        {
+            Stream stm = null;
+            try
+            {
+                hReq.ContentLength = (sendData is string) ? ((string)sendData).Length : ((byte[])sendData).Length;
+                stm = hReq.GetRequestStream();
+                return SendSplit(hReq, stm, sendData, ref nHttpState, ref strResponse);
+            }
+            catch (WebException we)
+            {
+                WriteLog(hReq.RequestUri, we);
+                return (WebExceptionStatus.Timeout == we.Status) ? (int)eErrorCode.Timeout : (int)we.Status;
+            }
+            finally
+            {
+                if (null != stm)
+                {
+                    stm.Close();
+                }
+            }
         }
 
         /// <summary>
