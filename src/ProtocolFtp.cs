@@ -43,6 +43,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 ProtocolFtpExt ftpClient = new ProtocolFtpExt();
                 ftpClient.TimeoutSend = TimeoutSend;
                 ftpClient.TimeoutRecv = TimeoutRecv;
+                ftpClient.PortNo = PortNo;
                 // The host is passed as a numeric IPv4 value, so m_BaseUri.Host has to hold a
                 // dotted address rather than a DNS name.
                 int ret = ftpClient.Connect(AcCommon.ConvertIp.ToInt(m_BaseUri.Host), UserName, Password);
@@ -129,6 +130,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 ProtocolFtpExt ftpClient = new ProtocolFtpExt();
                 ftpClient.TimeoutSend = TimeoutSend;
                 ftpClient.TimeoutRecv = TimeoutRecv;
+                ftpClient.PortNo = PortNo;
                 int ret = ftpClient.Connect(AcCommon.ConvertIp.ToInt(m_BaseUri.Host), UserName, Password);
                 if (!ftpClient.IsSuccess(ret))
                 {
@@ -207,6 +209,36 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 return DeleteFile(ftpPathFile, ref ftpStatusCode);
             }
             return 2002;
+        }
+
+        /// <summary>
+        /// Deletes one remote file with an FtpWebRequest. ftpStatusCode receives the FTP status
+        /// (250 when deleted, 550 for a missing file); the result is 200 when deleted, else the
+        /// code.
+        /// </summary>
+        public int DeleteFile(string ftpPathFile, ref int ftpStatusCode)
+        {
+            if (string.IsNullOrEmpty(ftpPathFile))
+            {
+                return 2002;
+            }
+            WebRequest ftpRequest = null;
+            int ret = CreateBaseWebRequest(m_BaseUri, PortNo, TimeoutSend, ftpPathFile, ref ftpRequest);
+            if (200 != ret)
+            {
+                return ret;
+            }
+            ftpRequest.Method = WebRequestMethods.Ftp.DeleteFile;
+            WebResponse ftpResponse = null;
+            ret = SendRequest(ftpRequest, ref ftpResponse);
+            if (null == ftpResponse)
+            {
+                ftpStatusCode = ret;
+                return ret;
+            }
+            ftpStatusCode = GetProtocolStatusCode(ftpResponse);
+            ftpResponse.Close();
+            return 200;
         }
 
         /// <summary>

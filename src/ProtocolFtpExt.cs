@@ -33,6 +33,14 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         #region LOCAL Variable
         /// <summary>
+        /// 応答読み込みの有効フラグ (0の間はProtocolFtpExtHD300.ReadLineが読み込まない)
+        /// </summary>
+        public static int g_dLog = 1;
+        /// <summary>
+        /// 前回の受信で次の応答まで読んだ場合の、次の応答の文字列
+        /// </summary>
+        protected string m_sRest = string.Empty;
+        /// <summary>
         /// STC装置と制御・応答情報にかかる通信を行うSocket
         /// </summary>
         protected Socket m_objClientSocket;
@@ -1365,7 +1373,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 while (true)
                 {
                     Array.Clear(m_aBuffer, 0, (int)MaxSize.BlockSize);
-                    nBufSize = m_objClientSocket.Receive(m_aBuffer, m_aBuffer.Length, SocketFlags.None);
+                    nBufSize = ReceiveReply();
                     m_iBytes = nBufSize;
                     strData = ASCII.GetString(m_aBuffer, 0, nBufSize);
                     m_sMes = m_sMes + strData;
@@ -1383,12 +1391,19 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         }
                         if (nSize > 2)
                         {
-                            // A reply ending in CRLF splits on '\r' into the reply lines plus one
-                            // trailing piece that becomes empty once '\n' is removed. So the
-                            // second-to-last piece is the final reply line. For example,
-                            // "150-a\r\n226 ok\r\n" gives three pieces and picks "226 ok". "220
-                            // Ready\r\n" gives two pieces, so index 0 is used instead.
-                            m_sMes = arrMessage[arrMessage.Length - 2];
+                            // The first "nnn text" line ends the reply, and the lines after it
+                            // are the next reply, kept in m_sRest for the next read. For example,
+                            // "220-a\r\n220 ok\r\n" gives "220 ok", and "150 a\r\n226 ok\r\n"
+                            // gives "150 a" and keeps "226 ok". Without such a line the
+                            // second-to-last piece is used. "220 Ready\r\n" gives two pieces, so
+                            // index 0 is used instead.
+                            int nEnd = Array.FindIndex(arrMessage, line => System.Text.RegularExpressions.Regex.IsMatch(line, "^[0-9]{3} "));
+                            if (0 > nEnd)
+                            {
+                                nEnd = arrMessage.Length - 2;
+                            }
+                            m_sMes = arrMessage[nEnd];
+                            m_sRest = string.Join("\r\n", arrMessage, nEnd + 1, nSize - nEnd - 1);
                         }
                         else
                         {
@@ -1476,6 +1491,21 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <summary>
         /// ソケット接続を閉じる。
         /// </summary>
+        /// <summary>
+        /// 前回の受信で残った応答があればそれを、なければ制御ソケットから受信してm_aBufferに入れる
+        /// </summary>
+        /// <returns>バイト数</returns>
+        protected int ReceiveReply()
+        {
+            if (0 < m_sRest.Length)
+            {
+                int nBytes = ASCII.GetBytes(m_sRest, 0, m_sRest.Length, m_aBuffer, 0);
+                m_sRest = string.Empty;
+                return nBytes;
+            }
+            return m_objClientSocket.Receive(m_aBuffer, m_aBuffer.Length, SocketFlags.None);
+        }
+
         private void Cleanup()
         {
             try
@@ -1488,6 +1518,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
                 m_objClientSocket = null;
                 m_bLoggedIn = false;
+                m_sRest = string.Empty;
             }
             catch (Exception)
             {

@@ -59,7 +59,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     // This clears only 512 bytes, while the Receive call below uses
                     // m_aBuffer.Length. The two only match when the buffer is 512 bytes long.
                     Array.Clear(m_aBuffer, 0, 512);
-                    m_iBytes = m_objClientSocket.Receive(m_aBuffer, m_aBuffer.Length, SocketFlags.None);
+                    m_iBytes = ReceiveReply();
                     strDecodeMes = ASCII.GetString(m_aBuffer, 0, m_iBytes);
                     m_sMes += strDecodeMes;
                     // A short read is taken as the end of the reply. A reply that exactly fills
@@ -83,6 +83,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         if (0 < strArrMes.Length)
                         {
                             m_sMes = strArrMes[0];
+                            // The lines after the first are the next reply, kept for the next read.
+                            m_sRest = string.Join("\r", strArrMes, 1, strArrMes.Length - 1);
                         }
                         break;
                     }

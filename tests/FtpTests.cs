@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Lorvolin.Bus.AdminConsole.AcProtocol;
+using Xunit;
+
+namespace AcProtocol.Tests
+{
+    /// <summary>Debian's pyftpdlib on 127.0.0.1, a free port, user "cam" with a writable folder.</summary>
+    public sealed class FtpServer : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "ftp-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        private readonly Process m_process;
+
+        public FtpServer()
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "pub"));
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            m_process = Process.Start(new ProcessStartInfo("/usr/bin/python3",
+                "-m pyftpdlib -i 127.0.0.1 -p " + Port + " -u cam -P secret -w -d " + Root) { UseShellExecute = false, RedirectStandardError = true });
+            m_process.ErrorDataReceived += (s, e) => { };
+            m_process.BeginErrorReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (TcpClient c = new TcpClient("127.0.0.1", Port)) { return; }
+                }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            throw new InvalidOperationException("FTP server did not start");
+        }
+
+        public void Dispose()
+        {
+            m_process.Kill();
+            m_process.WaitForExit();
+            Directory.Delete(Root, true);
+        }
+    }
+
+    public class FtpTests : IClassFixture<FtpServer>
+    {
+        private static readonly int Localhost = BitConverter.ToInt32(new byte[] { 127, 0, 0, 1 }, 0);
+        private readonly FtpServer m_server;
+        private readonly string m_local = Path.Combine(Path.GetTempPath(), "ftplocal-" + Guid.NewGuid().ToString("N"));
+
+        public FtpTests(FtpServer server)
+        {
+            m_server = server;
+            Directory.CreateDirectory(m_local);
+        }
+
+        private static byte[] Data(int len)
+        {
+            byte[] data = new byte[len];
+            new Random(len).NextBytes(data);
+            return data;
+        }
+
+        [Fact]
+        public void ProtocolFtp_PutGetDeleteByPath()
+        {
+            byte[] data = Data(3000);
+            string local = Path.Combine(m_local, "up.bin");
+            File.WriteAllBytes(local, data);
+            ProtocolFtp ftp = new ProtocolFtp("127.0.0.1", m_server.Port, 5000, "cam", "secret");
+            int status = 0;
+
+            Assert.Equal(200, ftp.PutFile(local, "/pub/a.bin", ref status));
+            Assert.Equal(200, ftp.PutFile(m_local, "up.bin", "/pub", "b.bin", ref status));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(m_server.Root, "pub", "a.bin")));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(m_server.Root, "pub", "b.bin")));
+
+            Assert.Equal(200, ftp.GetFile("/pub/a.bin", Path.Combine(m_local, "a.bin"), ref status));
+            Assert.Equal(200, ftp.GetFile("/pub", "b.bin", m_local, "b.bin", ref status));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(m_local, "a.bin")));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(m_local, "b.bin")));
+
+            Assert.Equal(200, ftp.DeleteFile("pub/a.bin", ref status));
+            Assert.Equal(250, status);
+            Assert.Equal(200, ftp.DeleteFile("pub", "b.bin", ref status));
+            Assert.False(File.Exists(Path.Combine(m_server.Root, "pub", "a.bin")));
+            Assert.False(File.Exists(Path.Combine(m_server.Root, "pub", "b.bin")));
+            Assert.Equal(550, ftp.DeleteFile("pub/a.bin", ref status));
+            Assert.Equal(550, status);
+
+            Assert.Equal(2002, ftp.GetFile("", "x", ref status));
+            Assert.Equal(2002, ftp.PutFile(local, "", ref status));
+            Assert.Equal(2002, ftp.DeleteFile("", "x", ref status));
+        }
+
+        [Fact]
+        public void ProtocolFtpExt_Session()
+        {
+            ProtocolFtpExt ftp = new ProtocolFtpExt(Localhost, m_server.Port, "cam", "secret");
+            int size = 0;
+            Assert.Equal(2200, ftp.GetFileSize("x", ref size));
+            RunSession(ftp, "ext");
+
+            ProtocolFtpExt wrong = new ProtocolFtpExt(Localhost, m_server.Port, "cam", "wrong");
+            Assert.Equal(530, wrong.Connect());
+            Assert.False(wrong.IsConnected);
+        }
+
+        [Fact]
+        public void ProtocolFtpExtHD300_Session()
+        {
+            RunSession(new ProtocolFtpExtHD300(Localhost, m_server.Port, "cam", "secret"), "hd300");
+        }
+
+        private void RunSession(ProtocolFtpExt ftp, string name)
+        {
+            byte[] data = Data(5000);
+            File.WriteAllBytes(Path.Combine(m_server.Root, "pub", name + ".bin"), data);
+            Directory.CreateDirectory(Path.Combine(m_server.Root, "pub", name + "-dir"));
+
+            Assert.Equal(200, ftp.Connect());
+            Assert.True(ftp.IsConnected);
+            Assert.Equal(200, ftp.ChangeDirectory("pub"));
+            List<FtpResultListDirectory> list = null;
+            Assert.Equal(200, ftp.ListDirectory(ref list));
+            Assert.Contains(list, e => e.Name == name + ".bin" && !e.IsDirectory);
+            Assert.Contains(list, e => e.Name == name + "-dir" && e.IsDirectory);
+            // the server answers SIZE only in binary mode; LIST leaves it in ASCII mode
+            Assert.Equal(200, ftp.SetBinaryMode(true));
+            int size = 0;
+            Assert.Equal(200, ftp.GetFileSize(name + ".bin", ref size));
+            Assert.Equal(5000, size);
+
+            // whole, then a partial local file completed by resume
+            string local = Path.Combine(m_local, name + ".bin");
+            Assert.Equal(200, ftp.DownloadFile(name + ".bin", local, false));
+            Assert.Equal(data, File.ReadAllBytes(local));
+            File.WriteAllBytes(local, data.Take(1234).ToArray());
+            Assert.Equal(200, ftp.DownloadFile(name + ".bin", local, true));
+            Assert.Equal(data, File.ReadAllBytes(local));
+
+            // whole, then a partial remote file completed by resume
+            string remote = Path.Combine(m_server.Root, "pub", name + "-up.bin");
+            Assert.Equal(200, ftp.UploadFile(local, name + "-up.bin", false));
+            Assert.Equal(data, File.ReadAllBytes(remote));
+            File.WriteAllBytes(remote, data.Take(777).ToArray());
+            Assert.Equal(200, ftp.UploadFile(local, name + "-up.bin", true));
+            Assert.Equal(data, File.ReadAllBytes(remote));
+
+            Assert.Equal(200, ftp.Disconnect());
+            Assert.False(ftp.IsConnected);
+        }
+    }
+}
