@@ -475,7 +475,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             string strDmyConnectText = null;        //初期化は後ほど
             var ip = new IPAddress(Network.IntIPv4AddrToByteArry(iPv4Addr));
-            var pwd = this.Password;
+            var pwd = password;
             strDmyConnectText = String.Empty;       //初期化
             return Connect(ip, portNo, timeout, userName, pwd, String.Empty, ref strDmyConnectText);
         }
@@ -490,7 +490,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             string strDmyConnectText = null;        //初期化は後ほど
             var ip = new IPAddress(Network.IntIPv4AddrToByteArry(iPv4Addr));
-            var pwd = this.Password;
+            var pwd = password;
             strDmyConnectText = String.Empty;       //初期化
             return Connect(ip, 23, timeout, userName, pwd, String.Empty, ref strDmyConnectText);
         }

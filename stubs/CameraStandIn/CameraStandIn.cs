@@ -84,6 +84,13 @@ namespace CameraStandIn
                     standIn.m_stops.Add(new CameraWeb(standIn, cam).Start());
                 }
             }
+            if (0 != standIn.TelnetPort)
+            {
+                foreach (Camera cam in standIn.Cameras)
+                {
+                    standIn.m_stops.Add(new CameraTelnet(standIn, cam).Start());
+                }
+            }
             return standIn;
         }
 
