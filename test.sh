@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 SUDO=""; [ "$(id -u)" = 0 ] || SUDO="sudo"
-PKGS="mono-complete libgdiplus iproute2 python3-pyftpdlib"
+PKGS="mono-complete libgdiplus iproute2 python3-pyftpdlib chrony"
 if ! dpkg -s $PKGS >/dev/null 2>&1; then
     $SUDO apt-get update -qq
     DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq $PKGS

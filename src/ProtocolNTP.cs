@@ -237,6 +237,61 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int nIpAddrV4 = GetIPv4AddrByHost(strHostName);
             return (RequestTimeInfo( nIpAddrV4, ref pTimeInfo));
         }
+
+        /// <summary>
+        /// Sends one NTP client request (LI 0, VN 3, mode 3) through the socket Init opened and
+        /// waits up to TimeoutRecv for its reply, the packet whose originate timestamp is this
+        /// request's transmit timestamp.
+        /// </summary>
+        /// <returns>
+        /// 200 := Success. 2017 := no socket (Init not called) or send error. 2002 := address 0.
+        /// 2005 := no reply in time. pTimeInfo is set only on 200.
+        /// </returns>
+        public int RequestTimeInfo(int ipAddr, ref TimeInfo pTimeInfo)
+        {
+            Socket socket = SocketObj;
+            if (null == socket)
+            {
+                return (2017);
+            }
+            if (0 == ipAddr)
+            {
+                return (2002);
+            }
+
+            byte[] request = new byte[48];
+            request[0] = (0 << 6) | ((int)TimeInfo.eVNs.V3 << 3) | 3;
+            byte[] stamp = BitConverter.GetBytes(DateTime.UtcNow.Ticks);
+            Array.Copy(stamp, 0, request, 40, stamp.Length);
+            try
+            {
+                socket.SendTo(request, new System.Net.IPEndPoint(new System.Net.IPAddress(Network.IntIPv4AddrToByteArry(ipAddr)), (int)ePort.SEND));
+            }
+            catch (Exception e)
+            {
+                m_strLastOsErr = e.Message;
+                return (2017);
+            }
+
+            DateTime dtStart = DateTime.Now;
+            while (TimeoutRecv > (int)(DateTime.Now - dtStart).TotalMilliseconds)
+            {
+                RecvDataLock(true);
+                byte[] reply = m_RecvPacketList.Find(p => 48 <= p.Length && BitConverter.ToInt64(p, 24) == BitConverter.ToInt64(stamp, 0));
+                if (null != reply)
+                {
+                    m_RecvPacketList.Remove(reply);
+                }
+                RecvDataLock(false);
+                if (null != reply)
+                {
+                    pTimeInfo = new TimeInfo(reply[0] >> 6, (reply[0] >> 3) & 0x07);
+                    return (200);
+                }
+                System.Threading.Thread.Sleep(10);
+            }
+            return ((int)eErrorCode.Timeout);
+        }
         
         public int CheckStartedNtpServer(string hostName)
         {
