@@ -201,7 +201,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             return true;
         }
 
-        protected static unsafe byte[] ConvertMacByte2Arry(byte* pMacAddr)
+        public static unsafe byte[] ConvertMacByte2Arry(byte* pMacAddr)
         {
             byte[] pMac = new byte[6];
             Marshal.Copy((IntPtr)pMacAddr, pMac, 0, pMac.Length);

@@ -12,10 +12,12 @@ namespace Lorvolin.Bus.AdminConsole.AcCommon
         private static AppLog m_pAppLog = new AppLog();
         // ログ出力の有無
         private static bool m_bEnableLog = false;
-        // 設定ファイルのフォルダ(既定はアセンブリのフォルダ)
-        private static string m_strDataPath = Path.GetDirectoryName(typeof(SharedInstance).Assembly.Location);
+        // 設定ファイルのフォルダ(既定はアプリケーションのフォルダ)
+        private static string m_strDataPath = AppDomain.CurrentDomain.BaseDirectory;
         // 使用するNIC番号
         private static int m_nUseNicNo = 0;
+        // カメラ検索(LOOKUP)などの送信先アドレス
+        private static string m_strBroadcastAddress = "255.255.255.255";
 
         public static AppLog AppLog
         {
@@ -44,6 +46,12 @@ namespace Lorvolin.Bus.AdminConsole.AcCommon
         {
             get { return m_nUseNicNo; }
             set { m_nUseNicNo = value; }
+        }
+
+        public static string BroadcastAddress
+        {
+            get { return m_strBroadcastAddress; }
+            set { m_strBroadcastAddress = value; }
         }
     }
 }

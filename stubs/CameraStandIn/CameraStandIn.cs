@@ -84,6 +84,7 @@ namespace CameraStandIn
                     standIn.m_stops.Add(new CameraWeb(standIn, cam).Start());
                 }
             }
+            standIn.m_stops.Add(new CameraIpSetup(standIn.Cameras).Start());
             if (0 != standIn.TelnetPort)
             {
                 foreach (Camera cam in standIn.Cameras)
