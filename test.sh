@@ -10,4 +10,5 @@ if ! dpkg -s $PKGS >/dev/null 2>&1; then
 fi
 export PATH="$PWD/stubs:$PATH"
 dotnet build src/AcProtocol.csproj
+dotnet build example/Example.csproj
 dotnet test tests/AcProtocol.Tests.csproj

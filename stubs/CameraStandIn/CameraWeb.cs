@@ -1,6 +1,7 @@
-// Web part of the camera stand-in: GET serves the files under --www (404 for what is not there);
-// a POST is answered with what arrived (multipart: each part's name, file name and byte count;
-// otherwise the text itself). With --user/--password it asks for Basic credentials.
+// Web part of the camera stand-in: GET serves the files under --www (a folder's index.html for the
+// folder, 404 for what is not there); a POST is answered with what arrived (multipart: each part's
+// name, file name and byte count; otherwise the text itself). With --user/--password it asks for
+// Basic credentials.
 using System;
 using System.Collections.Specialized;
 using System.IO;
@@ -91,6 +92,10 @@ namespace CameraStandIn
             else
             {
                 string path = Path.Combine(m_standIn.WwwFolder, Uri.UnescapeDataString(req.Url.AbsolutePath.TrimStart('/')));
+                if (Directory.Exists(path))
+                {
+                    path = Path.Combine(path, "index.html");
+                }
                 if (!File.Exists(path))
                 {
                     ctx.Response.StatusCode = 404;
