@@ -1489,9 +1489,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             return true;
         }
         /// <summary>
-        /// ソケット接続を閉じる。
-        /// </summary>
-        /// <summary>
         /// 前回の受信で残った応答があればそれを、なければ制御ソケットから受信してm_aBufferに入れる
         /// </summary>
         /// <returns>バイト数</returns>
@@ -1506,6 +1503,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             return m_objClientSocket.Receive(m_aBuffer, m_aBuffer.Length, SocketFlags.None);
         }
 
+        /// <summary>
+        /// ソケット接続を閉じる。
+        /// </summary>
         private void Cleanup()
         {
             try

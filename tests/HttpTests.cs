@@ -42,6 +42,12 @@ namespace AcProtocol.Tests
             Assert.Equal("text/html", CameraStandIn.CameraWeb.LastRequestHeaders["Accept"]);
             Assert.Equal("ja", CameraStandIn.CameraWeb.LastRequestHeaders["Accept-Language"]);
             Assert.Equal(404, http.HttpGet("missing.html"));
+            // a failed request is tried RetryCnt more times, RetryInterval ms apart
+            http.RetryCnt = 2;
+            http.RetryInterval = 300;
+            System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(404, http.HttpGet("missing.html"));
+            Assert.InRange(sw.ElapsedMilliseconds, 600, 5000);
 
             ProtocolHttp wrong = new ProtocolHttp("127.0.0.31", 18081, "admin", "nope");
             Assert.Equal(401, wrong.HttpGet("index.html"));
