@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Lorvolin.Bus.AdminConsole.AcProtocol;
 using Xunit;
@@ -155,6 +156,58 @@ namespace AcProtocol.Tests
 
             Assert.Equal(200, ftp.Disconnect());
             Assert.False(ftp.IsConnected);
+        }
+
+        [Fact]
+        public void ProtocolFtpExt_TwoRepliesInOneReadAreReadOneByOne()
+        {
+            // A server that writes the LIST replies "150" and "226" with one write, after the listing.
+            TcpListener control = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener data = new TcpListener(IPAddress.Loopback, 0);
+            control.Start();
+            data.Start();
+            int dataPort = ((IPEndPoint)data.LocalEndpoint).Port;
+            Thread server = new Thread(() =>
+            {
+                using (TcpClient client = control.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    StreamReader reader = new StreamReader(stream, Encoding.ASCII);
+                    Action<string> write = text => { byte[] b = Encoding.ASCII.GetBytes(text); stream.Write(b, 0, b.Length); };
+                    write("220 ready\r\n");
+                    for (string line; null != (line = reader.ReadLine()); )
+                    {
+                        string cmd = line.Split(' ')[0];
+                        if ("USER" == cmd) write("331 password\r\n");
+                        else if ("PASS" == cmd) write("230 logged in\r\n");
+                        else if ("TYPE" == cmd) write("200 type set\r\n");
+                        else if ("PASV" == cmd) write("227 Entering Passive Mode (127,0,0,1," + (dataPort >> 8) + "," + (dataPort & 0xFF) + ")\r\n");
+                        else if ("LIST" == cmd)
+                        {
+                            using (TcpClient d = data.AcceptTcpClient())
+                            {
+                                byte[] listing = Encoding.ASCII.GetBytes("-rw-r--r-- 1 cam cam 5 Jan 1 00:00 a.bin\r\n");
+                                d.GetStream().Write(listing, 0, listing.Length);
+                            }
+                            write("150 listing\r\n226 done\r\n");
+                        }
+                        else write("250 ok\r\n");
+                    }
+                }
+            });
+            server.Start();
+            int port = ((IPEndPoint)control.LocalEndpoint).Port;
+            ProtocolFtpExt ftp = new ProtocolFtpExt(Localhost, port, "cam", "secret");
+            ftp.TimeoutRecv = 3000;
+            Assert.Equal(200, ftp.Connect());
+            List<FtpResultListDirectory> list = null;
+            Assert.Equal(200, ftp.ListDirectory(ref list));
+            Assert.Equal("a.bin", Assert.Single(list).Name);
+            Assert.Equal(200, ftp.ChangeDirectory("pub"));
+            ftp.Disconnect();
+            server.Join(5000);
+            control.Stop();
+            data.Stop();
         }
     }
 }
