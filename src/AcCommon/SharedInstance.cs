@@ -9,7 +9,7 @@ namespace Lorvolin.Bus.AdminConsole.AcCommon
     public static class SharedInstance
     {
         // ログ出力先
-        private static AppLog m_pAppLog = new AppLog();
+        private static readonly AppLog m_pAppLog = new AppLog();
         // ログ出力の有無
         private static bool m_bEnableLog = false;
         // 設定ファイルのフォルダ(既定はアプリケーションのフォルダ)
@@ -22,7 +22,6 @@ namespace Lorvolin.Bus.AdminConsole.AcCommon
         public static AppLog AppLog
         {
             get { return m_pAppLog; }
-            set { m_pAppLog = value; }
         }
 
         public static bool EnableLog
