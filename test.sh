@@ -12,7 +12,7 @@ export PATH="$PWD/stubs:$PATH"
 dotnet build src/AcProtocol.csproj
 dotnet build example/Example.csproj
 log=$(mktemp)
-dotnet test tests/AcProtocol.Tests.csproj | tee "$log"
+dotnet test tests/AcProtocol.Tests.csproj --blame-hang-timeout 5m --blame-hang-dump-type none | tee "$log"
 summary=$(grep -E "(Passed|Failed)! " "$log" | tail -n 1)
 rm -f "$log"
 echo "$(echo "$summary" | sed -E 's/.*Passed: *([0-9]+).*/\1/') passed, $(echo "$summary" | sed -E 's/.*Failed: *([0-9]+).*/\1/') failed"

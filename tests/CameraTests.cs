@@ -21,6 +21,7 @@ namespace AcProtocol.Tests
         public CameraTests()
         {
             SharedInstance.BroadcastAddress = "127.0.0.1";
+            SharedInstance.DataPath = System.IO.Path.GetDirectoryName(typeof(CameraTests).Assembly.Location);
             m_standIn = CameraStandIn.CameraStandIn.Start(new[] {
                 "--camera", "mac=00-80-45-00-00-51,ip=127.0.0.51,mask=255.0.0.0,gw=127.0.0.1,http=18051,dhcp=0,model=CAM-A,code=32,condition=36096,accept=1",
                 "--camera", "mac=00-80-45-00-00-52,ip=127.0.0.52,mask=255.255.255.0,gw=127.0.0.254,http=80,dhcp=1,model=CAM-B,code=17,condition=768,accept=0" });
@@ -51,6 +52,22 @@ namespace AcProtocol.Tests
             Assert.Equal("CAM-A", a.ModelName);
             Assert.Equal(DetectedDeviceInfoCamera.eCondition.CompleteNetworkConfiguration, a.Condition);
             Assert.Equal(0, a.DeviceState);
+        }
+
+        // waits up to 5 s until both cameras have been reported
+        private static void WaitForBoth(List<DetectedDeviceInfoCamera> seen)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                lock (seen)
+                {
+                    if (seen.Any(c => c.MacAddr.SequenceEqual(MacA)) && seen.Any(c => c.MacAddr.SequenceEqual(MacB)))
+                    {
+                        return;
+                    }
+                }
+                Thread.Sleep(50);
+            }
         }
 
         private static DetectedDeviceInfoCamera[] Search()
@@ -129,7 +146,7 @@ namespace AcProtocol.Tests
             Assert.Equal(2002, bootp.StartDetectDevice(-1, ProtocolBootP.DetectDeviceType.Camera, null));
             Assert.Equal(200, bootp.StartDetectDevice(-1, ProtocolBootP.DetectDeviceType.Camera, callback));
             Assert.True(ProtocolBootP.IsRealtimeDeviceDetecting);
-            Thread.Sleep(500);
+            WaitForBoth(seen);
             lock (seen)
             {
                 AssertCameraA(Find(seen, MacA), "127.0.0.51", 18051);
@@ -137,10 +154,11 @@ namespace AcProtocol.Tests
                 seen.Clear();
             }
             Assert.Equal(200, bootp.HelloCam());
-            Thread.Sleep(300);
+            WaitForBoth(seen);
             lock (seen)
             {
-                Assert.Equal(2, seen.Count);
+                Find(seen, MacA);
+                Find(seen, MacB);
             }
 
             bootp.StopDetectDevice();
