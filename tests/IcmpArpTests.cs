@@ -49,7 +49,8 @@ namespace AcProtocol.Tests
             Assert.Equal(new[] { Packed("127.0.0.254") }, Array.ConvertAll(res, d => d.IpAddr));
         }
 
-        private static string Run(string file, string args)
+        // runs a command of this machine and returns what it printed
+        internal static string Run(string file, string args)
         {
             Process p = Process.Start(new ProcessStartInfo(file, args) { RedirectStandardOutput = true, UseShellExecute = false });
             string text = p.StandardOutput.ReadToEnd();

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Net;
 using System.Text.RegularExpressions;
 using Lorvolin.Bus.AdminConsole.AcProtocol;
@@ -9,22 +8,13 @@ namespace AcProtocol.Tests
 {
     public class NetworkTests
     {
-        // この環境の "ip -o -4 addr show" の出力
-        private static string IpAddrShow()
-        {
-            Process p = Process.Start(new ProcessStartInfo("ip", "-o -4 addr show") { RedirectStandardOutput = true, UseShellExecute = false });
-            string text = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return text;
-        }
-
         [Fact]
         public void GetNetworkCardInfo_ListsThisMachinesIPv4AdaptersWithoutLoopback()
         {
             NetworkInterfaceInfo[] nics = null;
             Assert.Equal(200, Network.GetNetworkCardInfo(ref nics));
             Assert.NotEmpty(nics);
-            string ipShow = IpAddrShow();
+            string ipShow = IcmpArpTests.Run("ip", "-o -4 addr show");
             for (int i = 0; i < nics.Length; i++)
             {
                 Assert.Equal(i, nics[i].NicNo);

@@ -22,19 +22,16 @@ namespace AcProtocol.Tests
         {
             Directory.CreateDirectory(m_dir);
             m_servers = new[] { Start("127.0.0.1", "local stratum 8\n"), Start("127.0.0.2", "") };
-            for (int i = 0; i < 100 && !(Listening("127.0.0.1:123 ") && Listening("127.0.0.2:123 ")); i++)
+            // waits up to 10 s until `ss` lists both servers' UDP sockets
+            for (int i = 0; i < 100; i++)
             {
+                string sockets = IcmpArpTests.Run("ss", "-Hlun");
+                if (sockets.Contains("127.0.0.1:123 ") && sockets.Contains("127.0.0.2:123 "))
+                {
+                    break;
+                }
                 Thread.Sleep(100);
             }
-        }
-
-        // whether a UDP socket is bound to that address and port, as `ss` lists them
-        private static bool Listening(string endPoint)
-        {
-            Process p = Process.Start(new ProcessStartInfo("ss", "-Hlun") { RedirectStandardOutput = true, UseShellExecute = false });
-            string text = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return text.Contains(endPoint);
         }
 
         private Process Start(string address, string extra)
