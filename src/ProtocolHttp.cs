@@ -483,7 +483,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             Stream stm = null;
             try
             {
-                hReq.ContentLength = (sendData is string) ? ((string)sendData).Length : ((byte[])sendData).Length;
+                hReq.ContentLength = (sendData is string) ? Encoding.UTF8.GetByteCount((string)sendData) : ((byte[])sendData).Length;
                 stm = hReq.GetRequestStream();
                 return SendSplit(hReq, stm, sendData, ref nHttpState, ref strResponse);
             }
@@ -776,11 +776,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                             nRetCode = (int)we.Status;
                         }
                     }
-                    if (null != reqHttp)
+                    // The reply, if any, comes with the exception; there is none to ask for again.
+                    httpResCode = we.Response as HttpWebResponse;
+                    if (null != httpResCode)
                     {
-                        // GetResponse inside the handler can throw again, and that exception is
-                        // not caught here.
-                        httpResCode = (HttpWebResponse)reqHttp.GetResponse();
                         strResponse = GetProtocolResponseText(httpResCode);
                         nHttpState = GetProtocolStatusCode(httpResCode);
                     }
@@ -803,18 +802,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 return 2002;
             }
 
-            int nDataLen = sendData.Length;
-            byte[] bcBody = new byte[nDataLen];
-            int nPosition = 0;
-            if (0 < nDataLen)
-            {
-                do
-                {
-                    // Each char is cut to its low byte, so only Latin-1 text is kept intact.
-                    bcBody[nPosition] = (byte)sendData[nPosition];
-                    ++nPosition;
-                } while (nPosition < nDataLen);
-            }
+            // The text goes out as UTF-8, so characters outside Latin-1 are kept intact.
+            byte[] bcBody = Encoding.UTF8.GetBytes(sendData);
             return SendSplit(reqHttp, httpFileStream, bcBody, ref nHttpState, ref strResponse);
         }
 

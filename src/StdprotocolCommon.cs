@@ -93,12 +93,16 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 return m_BaseUri.AbsoluteUri;
             }
-            // The scheme is always http here, even if the object was built with ftp. A "host:port"
-            // value keeps its port only inside the Uri, and m_nPortNo is left unchanged.
+            // The scheme stays the one the object was built with (http when there is none yet).
+            // A "host:port" value, or a port still unset, also sets m_nPortNo from the Uri.
             set
             {
                 //デバイスのホスト名:ポート
-                m_BaseUri = new Uri(Uri.UriSchemeHttp + System.Uri.SchemeDelimiter + value);
+                m_BaseUri = new Uri(((null != m_BaseUri) ? m_BaseUri.Scheme : Uri.UriSchemeHttp) + System.Uri.SchemeDelimiter + value);
+                if ((false == m_BaseUri.IsDefaultPort) || (0 == m_nPortNo))
+                {
+                    m_nPortNo = m_BaseUri.Port;
+                }
             }
         }
 
@@ -392,9 +396,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             bool bNoErr = false;
             try
             {
-                // An IPv6 address would be joined here without brackets. This parses differently
-                // from an IPv4 address.
-                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + iPAddr);
+                // An IPv6 address goes in brackets, as a URI host needs.
+                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + ((System.Net.Sockets.AddressFamily.InterNetworkV6 == iPAddr.AddressFamily) ? "[" + iPAddr + "]" : iPAddr.ToString()));
                 m_Proxy = null;
                 m_nPortNo = nPortNo;
                 m_nTimeoutSend = nTimeout;
@@ -428,7 +431,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             bool bNoErr = false;
             try
             {
-                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + iPAddr);
+                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + ((System.Net.Sockets.AddressFamily.InterNetworkV6 == iPAddr.AddressFamily) ? "[" + iPAddr + "]" : iPAddr.ToString()));
                 m_Proxy = null;
                 int nPortNo = m_BaseUri.Port;
                 m_nPortNo = nPortNo;
@@ -622,10 +625,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         {
                             byte[] resData = null;
                             nRet = ConvertWebResponseToByteArray(webSendRes, ref resData);
-                            // If conversion fails, the method returns early. webRes is left
-                            // unchanged and webSendRes is not closed.
+                            // If conversion fails, the method returns early with the reply
+                            // closed; webRes is left unchanged.
                             if (this.IsSuccess(nRet) == false)
                             {
+                                webSendRes.Close();
                                 return (nRet);
                             }
                             webRes = new WebResult(nRet, webSendRes, resData);
@@ -637,6 +641,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                             nRet = ConvertWebResponseToImage(webSendRes, ref imgResData);
                             if (this.IsSuccess(nRet) == false)
                             {
+                                webSendRes.Close();
                                 return (nRet);
                             }
                             webRes = new WebResult(nRet, webSendRes, imgResData);
@@ -649,6 +654,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                             nRet = ConvertWebResponseToString(webSendRes, ref strResData);
                             if (this.IsSuccess(nRet) == false)
                             {
+                                webSendRes.Close();
                                 return (nRet);
                             }
                             webRes = new WebResult(nRet, webSendRes, strResData);
@@ -1282,9 +1288,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (null != webRes)
             {
                 m_ContentType = webRes.ContentType;
-                // The character set is read only for plain http replies. An https reply would not
-                // match UriSchemeHttp and leaves it null.
-                if (Uri.UriSchemeHttp == m_webResponse.ResponseUri.Scheme)
+                // The character set is read for http and https replies alike.
+                if (m_webResponse is HttpWebResponse)
                 {
                     m_CharacterSet = ((HttpWebResponse)m_webResponse).CharacterSet;
                 }

@@ -94,6 +94,10 @@ namespace AcProtocol.Tests
             Assert.False(File.Exists(Path.Combine(m_server.Root, "pub", "b.bin")));
             Assert.Equal(550, ftp.DeleteFile("pub/a.bin", ref status));
             Assert.Equal(550, status);
+            // a new host keeps the ftp scheme and the port
+            ProtocolFtp moved = new ProtocolFtp("127.0.0.9", m_server.Port, 5000, "cam", "secret");
+            moved.HostAddress = "127.0.0.1";
+            Assert.Equal(550, moved.DeleteFile("pub/a.bin", ref status));
 
             Assert.Equal(2002, ftp.GetFile("", "x", ref status));
             Assert.Equal(2002, ftp.PutFile(local, "", ref status));

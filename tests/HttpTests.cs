@@ -86,6 +86,8 @@ namespace AcProtocol.Tests
 
             Assert.Equal(200, http.HttpPost("echo.cgi", "Hello camera", ref state, ref res));
             Assert.Equal("Hello camera", res);
+            Assert.Equal(200, http.HttpPost("echo.cgi", "カメラ設定", ref state, ref res));
+            Assert.Equal("カメラ設定", res);
         }
     }
 }
