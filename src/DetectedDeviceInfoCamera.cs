@@ -240,6 +240,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public DetectedDeviceInfoCamera(DetectedDeviceInfoCamera src) : base(src)
         {
             m_pCodeBlocks = src.m_pCodeBlocks;
+            m_Condition = src.m_Condition;
+            m_ErrorInformation = src.m_ErrorInformation;
+            m_OperationCode = src.m_OperationCode;
+            m_RetValue = src.m_RetValue;
         }
         
         /// <summary>

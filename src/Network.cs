@@ -149,10 +149,15 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                 continue;
                             }
                             intGatewayAddress = 0;
-                            if (0 < gatewayInformation.Count)
+                            // The first IPv4 gateway; an IPv6 one listed before it is passed over.
+                            foreach (GatewayIPAddressInformation gateway in gatewayInformation)
                             {
-                                abyteIpAddress = gatewayInformation[0].Address.GetAddressBytes();
-                                intGatewayAddress = (abyteIpAddress[3] << 24) | (abyteIpAddress[2] << 16) | (abyteIpAddress[1] << 8) | abyteIpAddress[0];
+                                if (AddressFamily.InterNetwork == gateway.Address.AddressFamily)
+                                {
+                                    abyteIpAddress = gateway.Address.GetAddressBytes();
+                                    intGatewayAddress = (abyteIpAddress[3] << 24) | (abyteIpAddress[2] << 16) | (abyteIpAddress[1] << 8) | abyteIpAddress[0];
+                                    break;
+                                }
                             }
 
                             

@@ -656,7 +656,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     bRes = true;
                     break;   // 対象となるデバイスからの応答を検出した
                 }
-                else if (TERMINATE == IsTerminatedChangeIP(pDeviceMacAddress))
+                else if (TERMINATE == IsTerminatedChangeIP(receivedMacAddress))
                 {
                     m_RecvPacketList.RemoveAt(i);
                     continue;

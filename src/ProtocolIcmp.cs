@@ -29,6 +29,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         static Semaphore s_pingSemaphore;
         static Mutex     s_pingPrepareMutex;
+        static readonly object s_pingCallLock = new object();
         int              m_nTimeout;
         int              m_nIcmpState;
         string           m_lastErrorText;
@@ -105,7 +106,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             PingData[]  pingDataArry;
 
             // Only the network part of ipV4Address survives the mask; the host part comes from the
-            // loop. For 0xC0A80001 with mask 0xFFFFFF00 this leaves 0xC0A80000.
+            // loop. Both are packed with the first octet in the lowest byte: 192.168.0.1 (0x0100A8C0)
+            // with mask 255.255.255.0 (0x00FFFFFF) leaves 0x0000A8C0, and host i goes to the top byte.
             int         nSegNwAddr = ipV4Address & subnetMask;
 
                 // If nIpHostTo is below nIpHostFrom the count is zero or negative, and a negative
@@ -122,7 +124,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 if (0 == AcCommon.CheckParam.IpValid(ipAddr, 0,0,1))
                 {
                     // Store valid data only.
-                    pingDataArry[index] =   new PingData(ipAddr);
+                    pingDataArry[index] =   new PingData(ipAddr, pingTimeout);
                     ++index;
                 }
             }
@@ -194,71 +196,81 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 while (i < pingDataArry.Length);
             }
 
-            // Initialize sync objects.
-            s_pingSemaphore = new Semaphore(0, (int)eMaxSize.PING_CNT);
-            // A named mutex is shared by every process that opens the same name, so Ping
-            // construction is serialized machine-wide.
-            s_pingPrepareMutex = new Mutex(false, "SYSTEMADMIN_PING_PREPARE_MUTEX");
-
-
-            // Start threads.
-            i = 0;
-            wkPingDataArry = pingDataArry;
-            if (0 < wkPingDataArry.Length)
+            // One array ping at a time: its threads share the static semaphore and mutex,
+            // which a second call would replace and dispose under them.
+            Monitor.Enter(s_pingCallLock);
+            try
             {
-                do
+                // Initialize sync objects.
+                s_pingSemaphore = new Semaphore(0, (int)eMaxSize.PING_CNT);
+                // A named mutex is shared by every process that opens the same name, so Ping
+                // construction is serialized machine-wide.
+                s_pingPrepareMutex = new Mutex(false, "SYSTEMADMIN_PING_PREPARE_MUTEX");
+
+
+                // Start threads.
+                i = 0;
+                wkPingDataArry = pingDataArry;
+                if (0 < wkPingDataArry.Length)
                 {
-                    pingThreadArry[i].Start(wkPingDataArry[i]);
-                    ++i;
-                    wkPingDataArry = pingDataArry;
+                    do
+                    {
+                        pingThreadArry[i].Start(wkPingDataArry[i]);
+                        ++i;
+                        wkPingDataArry = pingDataArry;
+                    }
+                    while (i < wkPingDataArry.Length);
                 }
-                while (i < wkPingDataArry.Length);
-            }
 
 
-            // Unlock semaphore thread.
-            System.Threading.Thread.Sleep(300);                     // Launch of thread is left waiting for a while.
-            nWkPingCnt = pingDataArry.Length;  // Number of pings.
+                // Unlock semaphore thread.
+                System.Threading.Thread.Sleep(300);                     // Launch of thread is left waiting for a while.
+                nWkPingCnt = pingDataArry.Length;  // Number of pings.
 
-            if (0 < nWkPingCnt)
-            {
-                // At most PING_CNT threads run at once; each releases its slot on finishing,
-                // letting the next waiting thread proceed.
-                if ((int)eMaxSize.PING_CNT < nWkPingCnt)
+                if (0 < nWkPingCnt)
                 {
-                    //
-                    // at thread is for less than the number of pings.
-                    //
-                    nWkPingCnt = (int)eMaxSize.PING_CNT;
+                    // At most PING_CNT threads run at once; each releases its slot on finishing,
+                    // letting the next waiting thread proceed.
+                    if ((int)eMaxSize.PING_CNT < nWkPingCnt)
+                    {
+                        //
+                        // at thread is for less than the number of pings.
+                        //
+                        nWkPingCnt = (int)eMaxSize.PING_CNT;
+                    }
+                    s_pingSemaphore.Release(nWkPingCnt);    // Semaphore unlock thread by count of ping.
                 }
-                s_pingSemaphore.Release(nWkPingCnt);    // Semaphore unlock thread by count of ping.
-            }
 
-            //  Wait for all pigin finised.
-            i = 0;
-            if (0 < pingDataArry.Length)
-            {
-                do
+                //  Wait for all pigin finised.
+                i = 0;
+                if (0 < pingDataArry.Length)
                 {
-                    // Join must finish before the semaphore and mutex are disposed, since every
-                    // thread still uses them.
-                    pingThreadArry[i].Join();
-                    ++i;
+                    do
+                    {
+                        // Join must finish before the semaphore and mutex are disposed, since every
+                        // thread still uses them.
+                        pingThreadArry[i].Join();
+                        ++i;
+                    }
+                    while (i < pingDataArry.Length);
                 }
-                while (i < pingDataArry.Length);
-            }
 
-            if (null != s_pingSemaphore)
-            {
-                s_pingSemaphore.Dispose();
+                if (null != s_pingSemaphore)
+                {
+                    s_pingSemaphore.Dispose();
+                }
+                if (null != s_pingPrepareMutex)
+                {
+                    s_pingPrepareMutex.Dispose();
+                }
+                // Cleared so a later call builds new objects instead of touching disposed ones.
+                s_pingSemaphore = null;
+                s_pingPrepareMutex = null;
             }
-            if (null != s_pingPrepareMutex)
+            finally
             {
-                s_pingPrepareMutex.Dispose();
+                Monitor.Exit(s_pingCallLock);
             }
-            // Cleared so a later call builds new objects instead of touching disposed ones.
-            s_pingSemaphore = null;
-            s_pingPrepareMutex = null;
         }
         
         /// <summary>
@@ -665,8 +677,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         }
 
         /// <summary>
-        /// The range ping builds entries this way, so each range ping waits up to 15000 ms per
-        /// host.
+        /// Waits up to 15000 ms for the host.
         /// </summary>
         public PingData(int nIpAddr)
         {

@@ -124,6 +124,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     {
                         // Returns 2030 when the service cannot be stopped, before any socket is
                         // opened.
+                        scWin32Time.Dispose();
                         return (2030);
                     }
 
@@ -132,29 +133,41 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     // In current context process right.
                     m_strLastOsErr = ex.Message;
+                    scWin32Time.Dispose();
                     return (2030);
                 }
 
                 try
                 {
-                    // Stop only sends the request and does not wait for the Stopped state, so port
-                    // 123 may still be in use when the socket opens.
+                    // Stop only sends the request, so the Stopped state is waited for before the
+                    // socket opens port 123.
                     scWin32Time.Stop();
                     m_bStopedWin32TimeService   =   true;
+                    scWin32Time.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                 }
                 catch (System.ComponentModel.Win32Exception ex)
                 {
                     // In current context process right.
                     m_strLastOsErr = ex.Message;
+                    scWin32Time.Dispose();
                     return (2030);
                 }
                 catch (System.InvalidOperationException ex)
                 {
                     // Time service has disappeared or not enough right
                     m_strLastOsErr = ex.Message;
+                    scWin32Time.Dispose();
+                    return (2030);
+                }
+                catch (System.ServiceProcess.TimeoutException ex)
+                {
+                    // Still not stopped after the wait.
+                    m_strLastOsErr = ex.Message;
+                    scWin32Time.Dispose();
                     return (2030);
                 }
             }
+            scWin32Time.Dispose();
 
             // Open send recv.   client.
             nRetCode = InitProtocol((int)SocketType.Dgram,
@@ -192,11 +205,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
                 scWin32Time.ServiceName = "W32Time";
 
-                // Start is tried only from Stopped; a service still stopping is not restarted.
-                if (ServiceControllerStatus.Stopped == scWin32Time.Status)
+                // A service still stopping is waited for, then started.
+                if (ServiceControllerStatus.Stopped == scWin32Time.Status
+                 || ServiceControllerStatus.StopPending == scWin32Time.Status)
                 {
                     try
                     {
+                        scWin32Time.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                         scWin32Time.Start();
                     }
                     catch (System.ComponentModel.Win32Exception ex)
@@ -209,7 +224,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         // Time service has diasappeared or not enough right.
                         m_strLastOsErr = ex.Message;
                     }
+                    catch (System.ServiceProcess.TimeoutException ex)
+                    {
+                        // Still stopping after the wait.
+                        m_strLastOsErr = ex.Message;
+                    }
                 }
+                scWin32Time.Dispose();
             }
         }
 

@@ -2,7 +2,8 @@
 // machine lacks (Mono on Linux throws NotImplementedException from ServiceController.Status).
 // The library compiles this file instead of referencing System.ServiceProcess when it is not
 // built on Windows. Only the members ProtocolNTP calls: each named service's state lives in
-// memory, starting Running; Stop makes it Stopped, Start makes it Running.
+// memory, starting Running; Stop makes it Stopped, Start makes it Running, WaitForStatus waits
+// for a state and throws TimeoutException past its time.
 using System.Collections.Generic;
 
 namespace System.ServiceProcess
@@ -15,7 +16,12 @@ namespace System.ServiceProcess
         Running = 4,
     }
 
-    public class ServiceController
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message) { }
+    }
+
+    public class ServiceController : IDisposable
     {
         private static readonly Dictionary<string, ServiceControllerStatus> s_states = new Dictionary<string, ServiceControllerStatus>();
 
@@ -46,6 +52,24 @@ namespace System.ServiceProcess
         public void Start()
         {
             Set(ServiceControllerStatus.Running);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime end = DateTime.Now + timeout;
+            while (desiredStatus != Status)
+            {
+                if (DateTime.Now > end)
+                {
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                }
+                Threading.Thread.Sleep(250);
+            }
+        }
+
+        // nothing is held: each state lives in the shared table
+        public void Dispose()
+        {
         }
 
         private void Set(ServiceControllerStatus status)

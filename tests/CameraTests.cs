@@ -97,6 +97,7 @@ namespace AcProtocol.Tests
 
             DetectedDeviceInfoCamera a = Find(cameras, MacA);
             AssertCameraA(a, "127.0.0.51", 18051);
+            AssertCameraA(new DetectedDeviceInfoCamera(a), "127.0.0.51", 18051);
             Assert.Equal(32, a.IntegrateModel);
             DetectedDeviceInfoCamera b = Find(cameras, MacB);
             Assert.Equal(Packed("127.0.0.52"), b.IpAddr);

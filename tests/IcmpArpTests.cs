@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Net;
+using System.Threading;
 using Lorvolin.Bus.AdminConsole.AcProtocol;
 using Xunit;
 
@@ -37,6 +39,19 @@ namespace AcProtocol.Tests
         }
 
         [Fact]
+        public void Ping_TwoArraysAtOnce_EachFillsItsResults()
+        {
+            PingData[] first = { new PingData(Packed("127.0.0.5"), 2000), new PingData(Packed("127.0.0.6"), 2000) };
+            PingData[] second = { new PingData(Packed("127.0.0.7"), 2000), new PingData(Packed("127.0.0.8"), 2000) };
+            Thread other = new Thread(() => new ProtocolIcmp().Ping(ref first, 2000));
+            other.Start();
+            Thread.Sleep(150);
+            new ProtocolIcmp().Ping(ref second, 2000);
+            Assert.True(other.Join(10000));
+            Assert.All(first.Concat(second), d => Assert.Equal(200, d.Result));
+        }
+
+        [Fact]
         public void Ping_RangeLeavesOutHostPartsZeroAnd255()
         {
             ProtocolIcmp icmp = new ProtocolIcmp();
@@ -44,6 +59,7 @@ namespace AcProtocol.Tests
             Assert.Equal(200, icmp.Ping(Packed("127.0.0.9"), Packed("255.255.255.0"), 0, 2, 2000, ref res));
             Assert.Equal(new[] { Packed("127.0.0.1"), Packed("127.0.0.2") }, Array.ConvertAll(res, d => d.IpAddr));
             Assert.All(res, d => Assert.Equal(200, d.Result));
+            Assert.All(res, d => Assert.Equal(2000, d.Timeout));
 
             Assert.Equal(200, icmp.Ping(Packed("127.0.0.9"), Packed("255.255.255.0"), 254, 255, 2000, ref res));
             Assert.Equal(new[] { Packed("127.0.0.254") }, Array.ConvertAll(res, d => d.IpAddr));
