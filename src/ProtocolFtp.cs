@@ -54,7 +54,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // Always true after the guard above, so the directory change always runs first.
                 if (!string.IsNullOrEmpty(ftpPath))
                 {
-                    ret = ftpClient.ChangeDirectory(ftpPath);
+                    // FTP paths take '/', also where the directory came from a Windows path.
+                    ret = ftpClient.ChangeDirectory(ftpPath.Replace('\\', '/'));
                     if (!ftpClient.IsSuccess(ret))
                     {
                         ftpClient.Disconnect();
@@ -138,7 +139,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
                 if (!string.IsNullOrEmpty(ftpSavePath))
                 {
-                    ret = ftpClient.ChangeDirectory(ftpSavePath);
+                    // FTP paths take '/', also where the directory came from a Windows path.
+                    ret = ftpClient.ChangeDirectory(ftpSavePath.Replace('\\', '/'));
                     if (!ftpClient.IsSuccess(ret))
                     {
                         ftpClient.Disconnect();

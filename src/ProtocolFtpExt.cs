@@ -511,6 +511,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 ex = e;
                 m_strLastOsErr = "Cannot connect to remote server" + ex.Message;
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, "Ftp connect.", m_iRetValue, m_strLastOsErr));
+                Cleanup();
                 return 2201;
             }
 
@@ -535,6 +536,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (!SendCommand(strFtpCommand))
             {
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_sReply));
+                Cleanup();
                 return 2202;
             }
 
@@ -564,6 +566,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     // The password is never written to the log. "PASS ****" is logged instead of
                     // the command text.
                     AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, "PASS ****", m_iRetValue, m_sReply));
+                    Cleanup();
                     return 2203;
                 }
 
@@ -782,11 +785,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             m_pPassiveSocket = null;
             strFtpCommand = "QUIT";
 
-            // If QUIT cannot be sent, the control socket is left open and the login flag stays
-            // set.
+            // If QUIT gets no reply, the control socket is closed all the same and 2213 returned.
             if (!SendCommand(strFtpCommand))
             {
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_sReply));
+                Cleanup();
                 return 2213;
             }
 
@@ -875,6 +878,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 nRc = CreateDataSocket(ref m_pPassiveSocket);
                 if (200 != nRc)
                 {
+                    fs.Close();
                     return nRc;
                 }
 
@@ -892,6 +896,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         {
                             AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_sReply));
                             fs.Close();
+                            m_pPassiveSocket.Close();
                             // On a failed REST or RETR the local file is deleted, including any
                             // bytes kept from an earlier partial download.
                             RemoveFile(strLocalFileName);
@@ -908,6 +913,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         {
                             if ((int)fs.Seek(nCmd, System.IO.SeekOrigin.Begin) != nCmd)
                             {
+                                fs.Close();
+                                m_pPassiveSocket.Close();
                                 return 2215;
                             }
                         }
@@ -919,6 +926,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_sReply));
                     fs.Close();
+                    m_pPassiveSocket.Close();
                     RemoveFile(strLocalFileName);
                     return 2208;
                 }
@@ -931,6 +939,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_sReply));
                     fs.Close();
+                    m_pPassiveSocket.Close();
                     RemoveFile(strLocalFileName);
                     m_strLastOsErr = m_sReply;
                     return m_iRetValue;
@@ -960,6 +969,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 ex = e;
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, ex.ToString()));
+                if (null != fs)
+                {
+                    fs.Close();
+                }
                 return 2001;
             }
 
@@ -1127,7 +1140,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             //---------------------------
             //アップロードいたします
             //---------------------------
-            strFtpCommand = string.Format(null, "STOR {0:s}", System.IO.Path.GetFileName(strFtpFileName));
+            strFtpCommand = string.Format(null, "STOR {0:s}", strFtpFileName);
 
             if (!SendCommand(strFtpCommand))
             {
@@ -1153,18 +1166,30 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // bytes and local 3000 bytes sends the last 2000 bytes.
                 fsUpload.Seek(nResumePos, System.IO.SeekOrigin.Begin);
             }
-            nBytes = fsUpload.Read(m_aBuffer, 0, m_aBuffer.Length);
-            m_iBytes = nBytes;
-            if (nBytes > 0)
+            try
             {
-                do
+                nBytes = fsUpload.Read(m_aBuffer, 0, m_aBuffer.Length);
+                m_iBytes = nBytes;
+                if (nBytes > 0)
                 {
-                    // Each chunk is at most 512 bytes. The loop ends when Read returns 0 at end of
-                    // file.
-                    m_pPassiveSocket.Send(m_aBuffer, m_iBytes, SocketFlags.None);
-                    m_iBytes = fsUpload.Read(m_aBuffer, 0, m_aBuffer.Length);
+                    do
+                    {
+                        // Each chunk is at most 512 bytes. The loop ends when Read returns 0 at end of
+                        // file.
+                        m_pPassiveSocket.Send(m_aBuffer, m_iBytes, SocketFlags.None);
+                        m_iBytes = fsUpload.Read(m_aBuffer, 0, m_aBuffer.Length);
+                    }
+                    while (m_iBytes > 0);
                 }
-                while (m_iBytes > 0);
+            }
+            catch (System.Exception e)
+            {
+                // A failed send or read: the file and the data connection are released.
+                m_strLastOsErr = e.Message;
+                AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_strLastOsErr));
+                fsUpload.Close();
+                m_pPassiveSocket.Close();
+                return 2001;
             }
 
             fsUpload.Close();
@@ -1242,6 +1267,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (!SendCommand(strFtpCommand))
             {
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_sReply));
+                m_pPassiveSocket.Close();
                 return 2212;
             }
 
@@ -1249,6 +1275,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if ((125 != nMode) && (150 != nMode))
             {
                 m_strLastOsErr = m_sReply;
+                m_pPassiveSocket.Close();
                 return nMode;
             }
 
@@ -1596,6 +1623,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int nResLeft = m_sReply.IndexOf("(");
             int nResRight = m_sReply.IndexOf(")");
             string szIPData;
+            if ((0 > nResLeft) || (nResRight < nResLeft))
+            {
+                m_strLastOsErr = "Malformed PASV reply: " + m_sReply;
+                return 2205;
+            }
 
             // Takes the text between the parentheses of the 227 reply. The expected layout is six
             // comma-separated numbers: four address fields followed by two port fields.
@@ -1677,6 +1709,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 ex = e;
                 m_strLastOsErr = "Cannot connect to remote server. .NET Err Text:" + ex.Message;
+                data_socket.Close();
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "Cmd:{0:s} FtpStateCode:{1:d} ErrText:{2:s}", "Ftp connect.", m_iRetValue, m_strLastOsErr));
                 return 2201;
             }

@@ -157,21 +157,24 @@ namespace AcProtocol.Tests
             File.WriteAllBytes(remote, data.Take(777).ToArray());
             Assert.Equal(200, ftp.UploadFile(local, name + "-up.bin", true));
             Assert.Equal(data, File.ReadAllBytes(remote));
+            // a remote name with a folder lands in that folder
+            Assert.Equal(200, ftp.UploadFile(local, name + "-dir/" + name + "-up.bin", false));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(m_server.Root, "pub", name + "-dir", name + "-up.bin")));
 
             Assert.Equal(200, ftp.Disconnect());
             Assert.False(ftp.IsConnected);
         }
 
-        [Fact]
-        public void ProtocolFtpExt_TwoRepliesInOneReadAreReadOneByOne()
+        // A control server on 127.0.0.1 that answers a command with answer(command, data listener),
+        // or where that gives null with 331, 230, 200, 227 or 250; returns its port.
+        private static int FakeServer(Func<string, TcpListener, string> answer)
         {
-            // A server that writes the LIST replies "150" and "226" with one write, after the listing.
             TcpListener control = new TcpListener(IPAddress.Loopback, 0);
             TcpListener data = new TcpListener(IPAddress.Loopback, 0);
             control.Start();
             data.Start();
             int dataPort = ((IPEndPoint)data.LocalEndpoint).Port;
-            Thread server = new Thread(() =>
+            new Thread(() =>
             {
                 using (TcpClient client = control.AcceptTcpClient())
                 {
@@ -182,26 +185,38 @@ namespace AcProtocol.Tests
                     for (string line; null != (line = reader.ReadLine()); )
                     {
                         string cmd = line.Split(' ')[0];
-                        if ("USER" == cmd) write("331 password\r\n");
+                        string reply = answer(cmd, data);
+                        if (null != reply) write(reply);
+                        else if ("USER" == cmd) write("331 password\r\n");
                         else if ("PASS" == cmd) write("230 logged in\r\n");
                         else if ("TYPE" == cmd) write("200 type set\r\n");
                         else if ("PASV" == cmd) write("227 Entering Passive Mode (127,0,0,1," + (dataPort >> 8) + "," + (dataPort & 0xFF) + ")\r\n");
-                        else if ("LIST" == cmd)
-                        {
-                            using (TcpClient d = data.AcceptTcpClient())
-                            {
-                                byte[] listing = Encoding.ASCII.GetBytes("-rw-r--r-- 1 cam cam 5 Jan 1 00:00 a.bin\r\n");
-                                d.GetStream().Write(listing, 0, listing.Length);
-                            }
-                            write("150 listing\r\n226 done\r\n");
-                        }
                         else write("250 ok\r\n");
                     }
                 }
+                control.Stop();
+                data.Stop();
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)control.LocalEndpoint).Port;
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ProtocolFtpExt_TwoRepliesInOneReadAreReadOneByOne(bool hd300)
+        {
+            // The LIST replies "150" and "226" come with one write, after the listing.
+            int port = FakeServer((cmd, data) =>
+            {
+                if ("LIST" != cmd) return null;
+                using (TcpClient d = data.AcceptTcpClient())
+                {
+                    byte[] listing = Encoding.ASCII.GetBytes("-rw-r--r-- 1 cam cam 5 Jan 1 00:00 a.bin\r\n");
+                    d.GetStream().Write(listing, 0, listing.Length);
+                }
+                return "150 listing\r\n226 done\r\n";
             });
-            server.Start();
-            int port = ((IPEndPoint)control.LocalEndpoint).Port;
-            ProtocolFtpExt ftp = new ProtocolFtpExt(Localhost, port, "cam", "secret");
+            ProtocolFtpExt ftp = hd300 ? new ProtocolFtpExtHD300(Localhost, port, "cam", "secret") : new ProtocolFtpExt(Localhost, port, "cam", "secret");
             ftp.TimeoutRecv = 3000;
             Assert.Equal(200, ftp.Connect());
             List<FtpResultListDirectory> list = null;
@@ -209,9 +224,34 @@ namespace AcProtocol.Tests
             Assert.Equal("a.bin", Assert.Single(list).Name);
             Assert.Equal(200, ftp.ChangeDirectory("pub"));
             ftp.Disconnect();
-            server.Join(5000);
-            control.Stop();
-            data.Stop();
+        }
+
+        [Fact]
+        public void ProtocolFtpExt_BrokenTransfersReleaseTheLocalFile()
+        {
+            // RETR: "150" and then no data; STOR: "150" after the data connection was reset.
+            TcpClient held = null;
+            int port = FakeServer((cmd, data) =>
+            {
+                if ("RETR" != cmd && "STOR" != cmd) return null;
+                TcpClient d = data.AcceptTcpClient();
+                if ("RETR" == cmd)
+                {
+                    held = d;
+                    return "150 sending\r\n";
+                }
+                d.Client.LingerState = new LingerOption(true, 0);
+                d.Close();
+                return "150 receiving\r\n";
+            });
+            ProtocolFtpExt ftp = new ProtocolFtpExt(Localhost, port, "cam", "secret");
+            ftp.TimeoutRecv = 1000;
+            Assert.Equal(200, ftp.Connect());
+            string local = Path.Combine(m_local, "broken.bin");
+            Assert.Equal(2001, ftp.DownloadFile("a.bin", local, false));
+            File.WriteAllBytes(local, Data(4 << 20));
+            Assert.Equal(2001, ftp.UploadFile(local, "b.bin", false));
+            File.WriteAllBytes(local, Data(1));
         }
     }
 }
