@@ -278,11 +278,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     bool bLogin = false;
                     DateTime dtStart = DateTime.Now;        //タイムアウト処理用時刻
                     respBuff = null;
-                    // Each pass sleeps 5000 ms before polling. With the default 10000 ms timeout,
-                    // only about two reads happen before the timeout ends the loop.
+                    // Each pass sleeps 5000 ms, or half the timeout when that is shorter, before
+                    // polling, so time is left for the user name and password.
                     while (timeout > (int)(DateTime.Now - dtStart).TotalMilliseconds)
                     {
-                        Thread.Sleep(5000);
+                        Thread.Sleep(Math.Min(5000, timeout / 2));
                         respBuff = GetRecvBufArray();
                         if (null == respBuff)
                         {
@@ -553,6 +553,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     _socket.Client.Close();
                     //-------------
                 }
+                else if (null != _socket)
+                {
+                    // A session that never got ready (a failed login) still holds its socket.
+                    _socket.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -786,17 +791,18 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
                 return (int)AcErrCode.OK;
             }
+            // The command text is not logged: during Connect it is the password.
             catch (TelnetException ex)
             {
                 nRes = ex.ErrorCode;
-                SharedInstance.AppLog.Write(string.Format("Telnet Command execute error. Command:={0} Err:={1}", strCmd, ex.ToString()));
+                SharedInstance.AppLog.Write(string.Format("Telnet Command execute error. Err:={0}", ex.ToString()));
             }
             catch (Exception ex)
             {
                 nRes = (int)AcErrCode.NG_TELNET_SENDCMD;
                 _lastErrorMessage = ex.Message;
                 System.Diagnostics.Debug.WriteLine(ex.ToString());
-                SharedInstance.AppLog.Write(string.Format("Telnet Command execute error. Command:={0} Err:={1}", strCmd, ex.ToString()));
+                SharedInstance.AppLog.Write(string.Format("Telnet Command execute error. Err:={0}", ex.ToString()));
             }
             return nRes;
         }
@@ -986,14 +992,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 Size neWinSize = (Size)value;
                 if (bConnected == IsConnected())
                 {
-                    // NAWS body: option, width high, width low, height high, height low. High
-                    // bytes are fixed at 0 and the cast keeps the low 8 bits, so a width of 300 is
-                    // sent as 44.
+                    // NAWS body: option, width high, width low, height high, height low. A width
+                    // of 300 is sent as 1, 44.
                     byte[] optionArry = new byte[5];
                     optionArry[0] = (byte)OptionTelnet.ScreenCharacters;
-                    optionArry[1] = 0x00;
+                    optionArry[1] = (byte)(neWinSize.Width >> 8);
                     optionArry[2] = (byte)neWinSize.Width;
-                    optionArry[3] = 0x00;
+                    optionArry[3] = (byte)(neWinSize.Height >> 8);
                     optionArry[4] = (byte)neWinSize.Height;
 
                     int nRes = SendOptionSB(optionArry, TimeoutSend);
@@ -1207,13 +1212,16 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             try
             {
                 var sz = ((TcpClient)ar.AsyncState).Client.EndSend(ar);
-                // Signals the event Send is waiting on, so each Send returns only after its
-                // EndSend.
-                Lock(false, LockType.SendPacket);
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.ToString());
+            }
+            finally
+            {
+                // Signals the event Send is waiting on, so each Send returns only after its
+                // EndSend, also a failed one.
+                Lock(false, LockType.SendPacket);
             }
         }
         /// <summary>
@@ -1276,13 +1284,16 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 return (int)AcErrCode.NG_NOTCONNECT;
             }
-            //
-            _socket.Client.BeginSend(sendBuf, 0, sendBuf.Length, SocketFlags.None,
-                    new AsyncCallback(this.CallbackSendAsync), _socket);
-            
-            //---
-            _lockEventTable[(int)LockType.SendPacket].WaitOne();
-            _lockEventTable[(int)LockType.SendPacket].Reset();
+            // One send at a time: the receive thread's answers and the commands share one event.
+            lock (_lockEventTable)
+            {
+                _socket.Client.BeginSend(sendBuf, 0, sendBuf.Length, SocketFlags.None,
+                        new AsyncCallback(this.CallbackSendAsync), _socket);
+
+                //---
+                _lockEventTable[(int)LockType.SendPacket].WaitOne();
+                _lockEventTable[(int)LockType.SendPacket].Reset();
+            }
             //------
             return (int)AcErrCode.OK;
         }
@@ -1402,13 +1413,17 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         do_opt_will(btInp);
                         break;
                     case StateOptionNegotiate.STS_SB:
-                        // Inside SB only byte 24 is acted on. Other bytes are consumed, and the
-                        // state stays STS_SB until do_opt_type resets it.
+                        // Inside SB only byte 24 is acted on. Other bytes are consumed until
+                        // do_opt_type or the closing IAC SE returns the state to IDLE.
                         if (24 == btInp)    // Cypher独自のネゴシエーション
                         {
                             // do_opt_type reads up to three bytes past pos. It answers only when
                             // they are 0x01, IAC, SE, and returns to IDLE in either case.
                             do_opt_type(buf, pos, validLen);
+                        }
+                        else if ((0xf0 == btInp) && (0 < pos) && (0xff == buf[pos - 1]))
+                        {
+                            _optsts = StateOptionNegotiate.STS_IDLE;
                         }
                         break;
                     }
@@ -1444,7 +1459,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </remarks>
         private void DoNegotiation(byte[] buf)
         {
-            DoNegotiation(buf, buf.Length);
+            // The receive thread and the fixed-wait SendCommand both come here: one at a time.
+            lock (_neg_buf)
+            {
+                DoNegotiation(buf, buf.Length);
+            }
         }
         //--------------------
         /// <summary>
@@ -1571,17 +1590,14 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             else
             {
-                telnetOption = _telnetOption;
-                if (null!= telnetOption)
+                // The object locked above, also when Connect has put a new one in the field.
+                if ((null != telnetOption) && (c == telnetOption._option))
                 {
                     // A DO for the option last offered by SendOptionWILL marks it allowed and
                     // answered.
-                    if (c == telnetOption._option)
-                    {
-                        // 許可するとき
-                        telnetOption._allowOption = true;
-                        _telnetOption._responsed = true;
-                    }
+                    // 許可するとき
+                    telnetOption._allowOption = true;
+                    telnetOption._responsed = true;
                 }
                 else
                 {
@@ -1589,10 +1605,15 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
             }
             //-------------
-            telnetOption = _telnetOption;
             if (null != telnetOption)
             {
                 Monitor.Exit(telnetOption);
+            }
+            if (1 == optionArry.Count)
+            {
+                // The DO acknowledges our own WILL, so it is not answered again (RFC 854).
+                _optsts = StateOptionNegotiate.STS_IDLE;
+                return (int)AcErrCode.OK;
             }
             optionArry.Add(c);  // 返事をする。
             // 返信
@@ -1833,7 +1854,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                         ++selpos;
                                         // ESC '$' drops the '$' and the next byte. It also drops
                                         // one more byte when that next byte is not a digit.
-                                        if (numsts != char.IsDigit((char)bufCmp[selpos]))
+                                        if ((selpos < bufCmp.Length) && (numsts != char.IsDigit((char)bufCmp[selpos])))
                                         {
                                             ++selpos;
                                         }
@@ -1852,11 +1873,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                         ++selpos;
                                         // ESC '%' drops the '%', then an optional '!' (33), then
                                         // one optional digit.
-                                        if (33 == bufCmp[selpos])
+                                        if ((selpos < bufCmp.Length) && (33 == bufCmp[selpos]))
                                         {
                                             ++selpos;
                                         }
-                                        if (numsts == char.IsDigit((char)bufCmp[selpos]))
+                                        if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
                                         {
                                             ++selpos;
                                         }
@@ -1873,22 +1894,22 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                     else
                                     {
                                         ++selpos;
-                                        if (numsts == char.IsDigit((char)bufCmp[selpos]))
+                                        if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
                                         {
                                             ++selpos;
                                         }
-                                        if (numsts == char.IsDigit((char)bufCmp[selpos]))
+                                        if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
                                         {
                                             ++selpos;
                                         }
-                                        if (';' == bufCmp[selpos])
+                                        if ((selpos < bufCmp.Length) && (';' == bufCmp[selpos]))
                                         {
                                             ++selpos;
-                                            if (numsts == char.IsDigit((char)bufCmp[selpos]))
+                                            if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
                                             {
                                                 ++selpos;
                                             }
-                                            if (numsts == char.IsDigit((char)bufCmp[selpos]))
+                                            if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
                                             {
                                                 ++selpos;
                                             }
@@ -2168,9 +2189,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     } while (i < len);
                 }
 
-                // Decodes only the j bytes copied. The rest of workBuf is zero and adds NUL
-                // characters, which the Resize below keeps.
-                int cntEndPt = System.Text.Encoding.GetEncoding("shift_jis").GetDecoder().GetChars(workBuf, 0, workBuf.Length, endBuf, 0);
+                // Decodes only the j bytes copied.
+                int cntEndPt = System.Text.Encoding.GetEncoding("shift_jis").GetDecoder().GetChars(workBuf, 0, j, endBuf, 0);
                 Array.Resize(ref endBuf, cntEndPt);
                 result = new string(endBuf);
             }

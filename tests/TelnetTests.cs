@@ -1,6 +1,9 @@
 using System;
 using System.Drawing;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Lorvolin.Bus.AdminConsole.AcCommon;
 using Lorvolin.Bus.AdminConsole.AcProtocol;
 using Xunit;
@@ -71,6 +74,50 @@ namespace AcProtocol.Tests
             Assert.Equal((int)AcErrCode.ILLEGAL, telnet.Connect(Camera, 23, 10000, "admin", "12345", 0, 100, Prompt, ref text));
             Assert.Equal((int)AcErrCode.NG_TELNET_LOGIN, telnet.Connect(Camera, 23, 8000, "admin", "wrong", Prompt, ref text));
             Assert.False(telnet.IsConnected());
+            // the failed session's socket is closed
+            Assert.Equal("", IcmpArpTests.Run("ss", "-Htn state established dst 127.0.0.41"));
+        }
+
+        [Fact]
+        public void Connect_ShortTimeout_BannerEndingInAnEscape_UnknownDoRefused()
+        {
+            // A device whose login banner ends in "ESC [" and that asks DO STATUS (5) after the login.
+            TcpListener listener = new TcpListener(IPAddress.Parse("127.0.0.42"), 2323);
+            listener.Start();
+            byte[] answer = new byte[3];
+            Thread device = new Thread(() =>
+            {
+                try
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    {
+                        client.ReceiveTimeout = 8000;
+                        NetworkStream stream = client.GetStream();
+                        Action<string> write = t => { byte[] b = Encoding.ASCII.GetBytes(t); stream.Write(b, 0, b.Length); };
+                        Action readLine = () => { for (int b = 0; '\r' != b && 0 <= b; b = stream.ReadByte()) { } };
+                        write("login: \x1b[");
+                        readLine();
+                        write("Password: ");
+                        readLine();
+                        write("\r\n" + Prompt);
+                        Thread.Sleep(500); // a chunk of its own
+                        stream.Write(new byte[] { 255, 253, 5 }, 0, 3);
+                        for (int i = 0; i < 3; i++)
+                        {
+                            answer[i] = (byte)stream.ReadByte();
+                        }
+                    }
+                }
+                catch (System.IO.IOException) { }
+            });
+            device.Start();
+            ProtocolTelnet telnet = new ProtocolTelnet();
+            string text = null;
+            Assert.Equal(200, telnet.Connect(IPAddress.Parse("127.0.0.42"), 2323, 5000, "admin", "12345", Prompt, ref text));
+            Assert.True(device.Join(10000));
+            Assert.Equal(new byte[] { 255, 252, 5 }, answer);
+            telnet.Disconnect();
+            listener.Stop();
         }
 
         [Fact]
