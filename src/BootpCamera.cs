@@ -160,7 +160,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </summary>
         public int DetectDevices(int nicNo, int detectTime, ref DetectedDeviceInfoCamera[] cameraInfos)
         {
-            return DetectDevices(nicNo, detectTime, ref cameraInfos, (DelegateCallbackDetectDeviceProgress)null);
+            return DetectDevices(nicNo, detectTime, ref cameraInfos, null);
         }
 
 
@@ -209,7 +209,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns></returns>
         public int StockChangeIPAddressRequest(BootpInfoDevice NewIpAddr)
         {
-            if (null == (object)NewIpAddr)
+            if (null == NewIpAddr)
             {
                 return 2002;
             }
@@ -244,7 +244,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // スタックさせるIPデータ配列
                 BootpInfoDevice newIPAddr = newIPAddressArry[i];    
 
-                if (null == (object)newIPAddr)
+                if (null == newIPAddr)
                 {
                     nRet = 2002;
                 }
@@ -425,9 +425,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 pBlock = (TagBootpCameraPacketCodeBlock*)((byte*)pstPacketCodeBlock + nOffset);
                 // The data length is the second ushort of the header and is in network byte order,
                 // so it is swapped before being used as an offset.
-                uint nDataLen = (uint)Module1.htons(((ushort*)pBlock)[1]);
+                uint nDataLen = Module1.htons(((ushort*)pBlock)[1]);
 
-                if (nCodeBlockType == (int)Module1.htons(pBlock->wType))
+                if (nCodeBlockType == Module1.htons(pBlock->wType))
                 {
                     // Only the matching block's data is checked against the buffer end, so a block
                     // is handed back only when all of its data lies inside wCodeBlockLen.

@@ -17,11 +17,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public enum eCondition
         {
             None = 0,
-            NonConnectionLink = (int)0x100,
-            SettingStaticeMode = (int)0x300,
-            RunningDHCPProtocol = (int)0x401,
-            RunningPCSetupProtocol = (int)0xf01,
-            CompleteNetworkConfiguration = (int)0x8D00,
+            NonConnectionLink = 0x100,
+            SettingStaticeMode = 0x300,
+            RunningDHCPProtocol = 0x401,
+            RunningPCSetupProtocol = 0xf01,
+            CompleteNetworkConfiguration = 0x8D00,
         }
 
 
@@ -33,9 +33,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             NoError = 0,
             InvalidStatusOfPcSetup = 1,
-            RunningFirmwareVersionUp = (int)0x2,
-            ConnectionLinkTimeout = (int)0x100,
-            NotDetectTheDHCPServer = (int)0x8000
+            RunningFirmwareVersionUp = 0x2,
+            ConnectionLinkTimeout = 0x100,
+            NotDetectTheDHCPServer = 0x8000
         }
 
 

@@ -179,7 +179,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // port 21, 30000 ms timeouts, binary on.
                 Init();
 
-                Host = new IPAddress((Int64)nIPAddr);
+                Host = new IPAddress(nIPAddr);
                 byte[] baIpAddr = Host.GetAddressBytes();
                 this.m_BaseUri = new Uri(Uri.UriSchemeFtp + Uri.SchemeDelimiter + ConvertIp.ToString(baIpAddr)); 
 
@@ -211,7 +211,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 Init();
 
-                Host = new IPAddress((Int64)nIPAddr);
+                Host = new IPAddress(nIPAddr);
                 byte[] baIpAddr = Host.GetAddressBytes();
                 this.m_BaseUri = new Uri(Uri.UriSchemeFtp + Uri.SchemeDelimiter + ConvertIp.ToString(baIpAddr));
 

@@ -707,7 +707,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             else
             {
-                return SendSplit(reqHttp, httpFileStream, ((char[])sendData.ToCharArray()), ref nHttpState, ref strResponse);
+                return SendSplit(reqHttp, httpFileStream, sendData.ToCharArray(), ref nHttpState, ref strResponse);
             }
         }
 
@@ -729,7 +729,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 try
                 {
                     nDataLen = sendData.Length;
-                    while ((int)nPosition < nDataLen)
+                    while (nPosition < nDataLen)
                     {
                         if ((nPosition + (int)MaxSize.HttpPostSendSize) >= nDataLen)
                         {

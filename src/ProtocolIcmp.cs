@@ -670,7 +670,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public PingData(int nIpAddr, int nTimeout)
         {
             m_nResult   = 2001;
-            m_nIcmpState= (int)-1;
+            m_nIcmpState= -1;
             m_nIpAddr   = nIpAddr;
             m_nTimeout  = nTimeout;
             m_parm = null;
@@ -682,7 +682,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public PingData(int nIpAddr)
         {
             m_nResult   = 2001;
-            m_nIcmpState= (int)-1;
+            m_nIcmpState= -1;
             m_nIpAddr   = nIpAddr;
             m_nTimeout  = 15000;
             m_parm      =   null;

@@ -1065,8 +1065,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             _telnetOption._option = option;
             optionArry = new byte[3];
             // IAC (0xFF) WILL (0xFB) option, as in RFC 854.
-            optionArry[0] = (byte)0xff;
-            optionArry[1] = (byte)0xfb;
+            optionArry[0] = 0xff;
+            optionArry[1] = 0xfb;
             optionArry[2] = option;
             nRes = Send(optionArry);
             if ((int)AcErrCode.OK != nRes)
@@ -1108,8 +1108,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             TelnetOption telnetOption;
             DateTime dtStart, dtCheck;
             // IAC SB
-            sendArray.Add((byte)0xff);
-            sendArray.Add((byte)0xfa);
+            sendArray.Add(0xff);
+            sendArray.Add(0xfa);
             int pos = 0;
             int arryPos = optionArry.Length;
             if (0 < arryPos)
@@ -1121,8 +1121,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 } while (pos < arryPos);
             }
             // IAC SE
-            sendArray.Add((byte)0xff);
-            sendArray.Add((byte)0xf0);
+            sendArray.Add(0xff);
+            sendArray.Add(0xf0);
 
             int nRes = Send(sendArray.ToArray());
             if ((int)AcErrCode.OK != nRes)
@@ -1267,10 +1267,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             // NULLの付与
             Array.Resize<byte>(ref arry, (arry.Length + 1));
             byte[] tmpArry = arry;
-            tmpArry[(tmpArry.Length - 1)] = ((byte)0x00);
+            tmpArry[(tmpArry.Length - 1)] = 0x00;
             //---
             int nSendRes = Send(arry);
-            return (int)nSendRes;
+            return nSendRes;
         }
         //--------------------
         /// <summary>
@@ -1540,8 +1540,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             byte[] setArry = new byte[3];
             {
-                setArry[0] = (byte)0xff;
-                setArry[1] = (byte)0xfc;
+                setArry[0] = 0xff;
+                setArry[1] = 0xfc;
                 setArry[2] = c;
             }
             // 返信
@@ -1563,7 +1563,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int nRes;
             // ""IAC + WILL + オプション"" Requestに対する Doの応答
             List<byte> optionArry = new List<byte>();
-            optionArry.Add((byte)0xff);
+            optionArry.Add(0xff);
             TelnetOption telnetOption = _telnetOption;
             if (null != telnetOption)
             {
@@ -1574,19 +1574,19 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (0x01 == c)
             {
                 // 好きにさせないスイッチ
-                optionArry.Add((byte)0xfc);
+                optionArry.Add(0xfc);
             }
             else if(0x03 == c)
             {
-                optionArry.Add((byte)0xfb);
+                optionArry.Add(0xfb);
             }
             else if(0x18==c)
             {
-                optionArry.Add((byte)0xfb);
+                optionArry.Add(0xfb);
             }
             else if(0x1f==c)
             {
-                optionArry.Add((byte)0xfb);
+                optionArry.Add(0xfb);
             }
             else
             {
@@ -1601,7 +1601,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
                 else
                 {
-                    optionArry.Add((byte)0xfc);
+                    optionArry.Add(0xfc);
                 }
             }
             //-------------
@@ -1634,8 +1634,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             // IAC DON'T 
             List<byte> optionArry = new List<byte>();
-            optionArry.Add((byte)0xff);
-            optionArry.Add((byte)0xfe);
+            optionArry.Add(0xff);
+            optionArry.Add(0xfe);
             optionArry.Add(c);
             // 返信
             int nRes = Send(optionArry.ToArray());      //Don't
@@ -1656,19 +1656,19 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             // IAC + DO + オプション
             List<byte> optionArry = new List<byte>();
-            optionArry.Add((byte)0xff);
+            optionArry.Add(0xff);
             // All three branches add DO, so every WILL from the server is accepted.
             if(c== 0x01)
             {
-                optionArry.Add((byte)0xfd);
+                optionArry.Add(0xfd);
             }
             else if(c==0x03)
             {
-                optionArry.Add((byte)0xfd);
+                optionArry.Add(0xfd);
             }
             else
             {
-                optionArry.Add((byte)0xfd);
+                optionArry.Add(0xfd);
             }
             optionArry.Add(c);
             int nRes = Send(optionArry.ToArray());             //Do	
@@ -1699,17 +1699,17 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     //-------------
                     byte[] sendHeaderText = new byte[11];
                     // The reply is framed IAC SB 24 0x00, then fixed payload bytes, then IAC SE.
-                    sendHeaderText[0] = (byte)0xff;
-                    sendHeaderText[1] = (byte)0xfa;
-                    sendHeaderText[2] = (byte)0x18;
-                    sendHeaderText[3] = (byte)0x00;
-                    sendHeaderText[4] = (byte)0x56;
-                    sendHeaderText[5] = (byte)0x54;
-                    sendHeaderText[6] = (byte)0x31;
-                    sendHeaderText[7] = (byte)0x30;
-                    sendHeaderText[8] = (byte)0x30;
-                    sendHeaderText[9] = (byte)0xff;
-                    sendHeaderText[10] = (byte)0xf0;
+                    sendHeaderText[0] = 0xff;
+                    sendHeaderText[1] = 0xfa;
+                    sendHeaderText[2] = 0x18;
+                    sendHeaderText[3] = 0x00;
+                    sendHeaderText[4] = 0x56;
+                    sendHeaderText[5] = 0x54;
+                    sendHeaderText[6] = 0x31;
+                    sendHeaderText[7] = 0x30;
+                    sendHeaderText[8] = 0x30;
+                    sendHeaderText[9] = 0xff;
+                    sendHeaderText[10] = 0xf0;
 
                     // 文字コードコードセットの要求
                     nRes = Send(sendHeaderText);

@@ -841,7 +841,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
 
             //ログの出力先が存在するか
-            if (null != (object)AcCommon.SharedInstance.AppLog)
+            if (null != AcCommon.SharedInstance.AppLog)
             {
                 //Webエラーの場合
                 if (typeof(WebException) == err.GetType())
@@ -850,8 +850,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     AcCommon.SharedInstance.AppLog.Write(
                          string.Format("URL:={0:s} HttpStatus={1:s} err={2:s}"
                          , requestUri.ToString()
-                         , ((WebExceptionStatus)webExp.Status).ToString()
-                         , ((Exception)webExp).ToString()));
+                         , webExp.Status.ToString()
+                         , webExp.ToString()));
 
                 }
                 else //それ以外のエラーの場合
