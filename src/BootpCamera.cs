@@ -306,12 +306,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public override int Hello()
         {
             // 送信中なら送信しない
-            if (2 == this.TaskState) // 送信中
+            if ((int)TaskStatus.TaskStateChangeIPAddress == this.TaskState) // 送信中
             {
                 return 200;
             }
             // アドレス解決ルーチンへの送信
-            return this.SendLookup(10670);
+            return this.SendLookup((int)BootpPort.IPCONF_PORT_CLI);
         }
 
         // パケットからMACアドレスの領域ポインタ取得
@@ -345,7 +345,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns>処理コード</returns>
         protected int SendLookup()
         {
-            return this.SendLookup(10670);
+            return this.SendLookup((int)BootpPort.IPCONF_PORT_CLI);
         }
 
         /// <summary>
@@ -472,7 +472,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         protected override bool IsTerminatedChangeIP(byte[] deviceMacAddress)
         {
             ChangeIpInfo cahngeProcInfo = null;
-            Exception exception = null;
 
             // m_pChangeIpInfoCollectionを参照しないならIP変更処理を完了させる
             if (ProtocolBootP.m_pChangeIpInfoCollection == null)
@@ -512,8 +511,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception ex)
             {
-                exception = ex;
-                Lorvolin.Bus.AdminConsole.AcCommon.SharedInstance.AppLog.Write(exception.ToString());
+                Lorvolin.Bus.AdminConsole.AcCommon.SharedInstance.AppLog.Write(ex.ToString());
             }
             finally
             {
@@ -578,19 +576,19 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         protected unsafe static void SetPacketCheckSum(byte* pbyStart, byte* pbyEnd, ushort* pwSum)
         {
             // チェックサム保存変数を初期化
-            *(short*)pwSum = 0;
+            *pwSum = 0;
             if (pbyStart < pbyEnd)
             {
                 do
                 {
-                    *(short*)pwSum = (short)(*pbyStart + *(short*)pwSum);
+                    *pwSum = (ushort)(*pbyStart + *pwSum);
                     pbyStart++;
                 }
                 while (pbyStart < pbyEnd);
             }
 
             // チェックサム計算
-            *(short*)pwSum = (short)(*pwSum + 1);
+            *pwSum = (ushort)(*pwSum + 1);
         }
 
         /// <summary>
@@ -615,10 +613,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     // すでにその装置情報が登録されている場合はここまで
                     string strMac = ConvertMAC.ToString(pMacAddr);
-                    Hashtable pDeviceInfoCollection = m_pDeviceInfoCollection;
                     // The first successful analysis for a MAC is kept, and later replies from the
                     // same camera are ignored, so a camera is recorded once per search.
-                    if (pDeviceInfoCollection.ContainsKey(strMac) == false)
+                    if (m_pDeviceInfoCollection.ContainsKey(strMac) == false)
                     {
                         // 装置情報を登録する
                         m_pDeviceInfoCollection.Add(strMac, pDeviceInfo);
@@ -650,8 +647,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     // すでにその装置情報が登録されている場合はここまで
                     string strMac = ConvertMAC.ToString(pMacAddr);
-                    Hashtable pDeviceInfoCollection = m_pDeviceInfoCollection;
-                    if (pDeviceInfoCollection.ContainsKey(strMac) == false)
+                    if (m_pDeviceInfoCollection.ContainsKey(strMac) == false)
                     {
                         // 装置情報を登録する
                         m_pDeviceInfoCollection.Add(strMac, pDeviceInfo);
@@ -684,7 +680,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             // Only camera detections are collected, and only while the list exists, that is, while
             // a reboot check after an IP change is running.
-            if ((int)SystemAdmin.eSaDeviceKinds.SA_DEVICE_CAMERA == (int)deviceType &&
+            if (SystemAdmin.eSaDeviceKinds.SA_DEVICE_CAMERA == deviceType &&
                 null != m_detectCameraForCheckRebootAfterChangeIPAddress)
             {
                 try
@@ -849,14 +845,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             unsafe
             {
-                TagBootpCameraPacketCodeBlock* pTempCodeBlock;
-                pTempCodeBlock = m_pCodeBlock;
-                
-                if( ((IntPtr)pTempCodeBlock) != (IntPtr)0 )
+                if( null != m_pCodeBlock )
                 {
                     // The finalizer frees the pointer as well, and it is set to null afterwards so
                     // that the free does not happen twice.
-                    Module1.delete( pTempCodeBlock );
+                    Module1.delete( m_pCodeBlock );
                 }
                 
                 m_pCodeBlock = null;
@@ -870,12 +863,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             if( true == disposing)
             {
-                TagBootpCameraPacketCodeBlock* pTempCodeBlock;
-
-                pTempCodeBlock = m_pCodeBlock;
-                if (((IntPtr)pTempCodeBlock) != (IntPtr)0)
+                if (null != m_pCodeBlock)
                 {
-                    Module1.delete(pTempCodeBlock);
+                    Module1.delete(m_pCodeBlock);
                 }
 
                 m_pCodeBlock = null;

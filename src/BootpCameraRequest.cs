@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Lorvolin.Bus.AdminConsole.AcCommon;
 
@@ -137,7 +138,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (null == m_pSocket)
             {
                 NicNo = nicNo;
-                nRet = InitProtocol(2, 17, (int)BootpPort.IPCONF_PORT_SRV, 1536);
+                nRet = InitProtocol((int)SocketType.Dgram, (int)ProtocolType.Udp, (int)BootpPort.IPCONF_PORT_SRV, 1536);
                 bOpened = (200 == nRet);
             }
             UnlockBootP();

@@ -253,10 +253,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public unsafe DetectedDeviceInfoCamera(byte* pMacAddr, byte* pPacketBuf)
         {
             CreateCodeBlock(pPacketBuf, ref m_OperationCode, ref m_pCodeBlocks);
-            ArrayList pCodeBlk = m_pCodeBlocks;
-            if ((null != pCodeBlk))
+            if (null != m_pCodeBlocks)
             {
-                AnalyzeDeviceInfo(pMacAddr, pCodeBlk);
+                AnalyzeDeviceInfo(pMacAddr, m_pCodeBlocks);
             }
         }
         public DetectedDeviceInfoCamera() { }

@@ -337,7 +337,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public int StartDetectDevice(int nicNo, DetectDeviceType detectType, DelegateCallbackRealtimeDetectDevice callbackDetectDevice)
         {
             int nRet;
-            Exception exception = null;
 
             // A null callback is refused with 2002 before any state changes.
             if (null == callbackDetectDevice)
@@ -351,7 +350,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // The camera table is set up only when the Camera bit is in detectType; with
                 // Recorder alone the call is never made. A failed setup returns 2041 before any
                 // socket is made.
-                if ((int)DetectDeviceType.Camera == ((int)detectType & (int)DetectDeviceType.Camera)
+                if (DetectDeviceType.Camera == (detectType & DetectDeviceType.Camera)
                     && false == DetectedDeviceInfoCamera.Initialize()
                     )
                 {
@@ -364,7 +363,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     // The socket is made only once. A later call reuses it and keeps the NIC it
                     // was first bound to, even when nicNo has changed.
-                    nRet = InitProtocol(2, 17, (int)BootpPort.IPCONF_PORT_SRV, 1536);
+                    nRet = InitProtocol((int)SocketType.Dgram, (int)ProtocolType.Udp, (int)BootpPort.IPCONF_PORT_SRV, 1536);
                     if (nRet != 200)
                     {
                         m_nTaskState = (int)TaskStatus.TaskStateIdle;
@@ -384,7 +383,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
                 // Slots are placed by the ThreadParmRealtimeDetectDevice values; the array size
                 // must follow ThreadParmRealtimeDetectDevice.MAX.
-                m_threadParmRealtimeDetect = new object[2];
+                m_threadParmRealtimeDetect = new object[(int)ThreadParmRealtimeDetectDevice.MAX];
                 m_threadParmRealtimeDetect[(int)ThreadParmRealtimeDetectDevice.DetectDeviceType] = detectType;
                 m_threadParmRealtimeDetect[(int)ThreadParmRealtimeDetectDevice.CallbackDetectDevice] = callbackDetectDevice;
                 m_threadRealtimeDetect = new Thread(ThreadRealtimeDetectDevice);
@@ -394,8 +393,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                exception = e;
-                SharedInstance.AppLog.Write(exception.ToString());
+                SharedInstance.AppLog.Write(e.ToString());
 
                 nRet = 2039;
             }
@@ -405,7 +403,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         public void StopDetectDevice()
         {
-            Exception exception = null;
             try
             {
                 if (null != m_threadRealtimeDetect)
@@ -429,8 +426,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                exception = e;
-                SharedInstance.AppLog.Write(exception.ToString());
+                SharedInstance.AppLog.Write(e.ToString());
             }
             finally
             {
@@ -463,7 +459,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         #region リアルタイム検出用コールバック制御
         public static void AddCallbackRealtimeDetectDevice(DelegateCallbackRealtimeDetectDevice callback)
         {
-            Exception exception = null;
             try
             {
                 // Enter is inside the try, so if the list is null it throws before the lock is
@@ -473,8 +468,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                exception = e;
-                SharedInstance.AppLog.Write(exception.ToString());
+                SharedInstance.AppLog.Write(e.ToString());
             }
             finally
             {
@@ -483,7 +477,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         }
         public static void RemoveCallbackRealtimeDetectDevice(DelegateCallbackRealtimeDetectDevice callback)
         {
-            Exception exception = null;
             try
             {
                 Monitor.Enter(m_callbackRealtimeDetectDeviceList);
@@ -491,8 +484,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                exception = e;
-                SharedInstance.AppLog.Write(exception.ToString());
+                SharedInstance.AppLog.Write(e.ToString());
             }
             finally
             {
@@ -504,7 +496,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         #region ロック制御
         protected static void LockBootP()
         {
-            bool bRes = true;
             bool bLockStatus;
             do
             {
@@ -513,17 +504,15 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // returns false.
                 Thread.Sleep(50);
                 bLockStatus = m_pBootpLockMutex.WaitOne();
-                if (bRes == SharedInstance.EnableLog)
+                if (true == SharedInstance.EnableLog)
                 {
-                    object[] oParam = { (bLockStatus) ? "TRUE" : "FALSE" };
-                    SharedInstance.AppLog.Write(String.Format(null, "Lock {0:s}.", oParam));
+                    SharedInstance.AppLog.Write(String.Format(null, "Lock {0:s}.", (bLockStatus) ? "TRUE" : "FALSE"));
                 }
             } while (!bLockStatus);
         }
         protected static void UnlockBootP()
         {
-            bool bRes = true;
-            if (bRes == SharedInstance.EnableLog)
+            if (true == SharedInstance.EnableLog)
             {
                 SharedInstance.AppLog.Write("Bootp Unlock.");
             }
@@ -552,7 +541,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (nSrcArryLen > nDestArryLen) nSrcArryLen = nDestArryLen;
             for (int i = 0; i < nSrcArryLen; i++)
             {
-                destArry[i] = Convert.ToByte(bySrcArry[i]);
+                destArry[i] = bySrcArry[i];
             }
         }
         protected void DataLock([MarshalAs(UnmanagedType.Bool)] bool bLock)
@@ -585,7 +574,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             // Instances with the same device type share one named mutex, across processes as well,
             // so their field data is locked together.
-            string strFieldMutexName = "SYSTEM_ADMIN_BOOTP_FIELD_MEMBER_MUTEX" + Convert.ToInt32(this.m_nDeviceType);
+            string strFieldMutexName = "SYSTEM_ADMIN_BOOTP_FIELD_MEMBER_MUTEX" + this.m_nDeviceType;
             this.m_pDataLockMutex = new Mutex(false, strFieldMutexName);
         }
 
@@ -603,14 +592,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             TimeSpan dtSpan;
 
             bRes = false;
-            Object[] objParam = { ConvertMAC.ToString(pDeviceMacAddress) };
-            Debug.WriteLine(String.Format(null, "GetFirstBootpPacket Waiting for recv data lock. MAC:{0}", objParam));
+            Debug.WriteLine(String.Format(null, "GetFirstBootpPacket Waiting for recv data lock. MAC:{0}", ConvertMAC.ToString(pDeviceMacAddress)));
             // Order is fixed: the receive-data lock first, then the data mutex, and release in
             // reverse. Taking them in another order elsewhere could deadlock against this method.
             RecvDataLock(true);
 
-            Object[] objParam1 = { ConvertMAC.ToString(pDeviceMacAddress) };
-            Debug.WriteLine(String.Format(null, "GetFirstBootpPacket Waiting for data lock. MAC:{0}", objParam1));
+            Debug.WriteLine(String.Format(null, "GetFirstBootpPacket Waiting for data lock. MAC:{0}", ConvertMAC.ToString(pDeviceMacAddress)));
             mutex = this.m_pDataLockMutex;
             if (null != mutex)
             {
@@ -618,8 +605,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 this.m_bDataLock = true;
             }
 
-            Object[] objParam2 = { m_RecvPacketList.Count };
-            Debug.WriteLine(String.Format(null, "GetFirstBootpPacket before Recv Pakcet count:{0:d}", objParam2));
+            Debug.WriteLine(String.Format(null, "GetFirstBootpPacket before Recv Pakcet count:{0:d}", m_RecvPacketList.Count));
             receivedMacAddress = null;
             // Walks the receive list from the newest packet back to the oldest, so RemoveAt(i)
             // never shifts an index still to be visited. Only the newest matching reply is taken;
@@ -662,8 +648,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     continue;
                 }
             }
-            Object[] objParam3 = { m_RecvPacketList.Count };
-            Debug.WriteLine(String.Format(null, "GetFirstBootpPacket after Recv Pakcet count:{0:d}", objParam3));
+            Debug.WriteLine(String.Format(null, "GetFirstBootpPacket after Recv Pakcet count:{0:d}", m_RecvPacketList.Count));
 
             mutex = this.m_pDataLockMutex;
             if (null != mutex)
@@ -692,7 +677,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         protected void ClearCallbackRealtimeDetectDevice()
         {
-            Exception exception = null;
             try
             {
                 Monitor.Enter(m_callbackRealtimeDetectDeviceList);
@@ -700,8 +684,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             catch (Exception e)
             {
-                exception = e;
-                SharedInstance.AppLog.Write(exception.ToString());
+                SharedInstance.AppLog.Write(e.ToString());
             }
             finally
             {
@@ -710,7 +693,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         }
         protected void RemoveChangeIPRequest(object key)
         {
-            Exception exception = null;
             if (null != key && null != m_pChangeIpInfoCollection)
             {
                 try
@@ -723,8 +705,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
                 catch (Exception e)
                 {
-                    exception = e;
-                    SharedInstance.AppLog.Write(exception.ToString());
+                    SharedInstance.AppLog.Write(e.ToString());
                 }
                 finally
                 {
@@ -735,8 +716,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         protected void AddChangeIPRequest(object key, object item)
         {
-            bool bRes = true;
-            Exception exception = null;
             if (null != key && null != m_pChangeIpInfoCollection)
             {
                 try
@@ -744,7 +723,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     Monitor.Enter(m_pChangeIpInfoCollection);
                     // An existing key has its item replaced instead of being added again, so a
                     // repeat request for the same key does not throw.
-                    if (bRes == m_pChangeIpInfoCollection.ContainsKey(key))
+                    if (true == m_pChangeIpInfoCollection.ContainsKey(key))
                     {
                         m_pChangeIpInfoCollection[key] = item;
                     }
@@ -755,8 +734,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 }
                 catch (Exception e)
                 {
-                    exception = e;
-                    SharedInstance.AppLog.Write(exception.ToString());
+                    SharedInstance.AppLog.Write(e.ToString());
                 }
                 finally
                 {
@@ -767,8 +745,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         private void CallbackRealtimeDetectDevice(eSaDeviceKinds deviceType, object callbackInfo)
         {
-            DelegateCallbackRealtimeDetectDevice method = null;
-            Exception exception = null;
             try
             {
                 // Callbacks run while the list lock is held; a callback that adds or removes a
@@ -779,18 +755,16 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     foreach (DelegateCallbackRealtimeDetectDevice func in m_callbackRealtimeDetectDeviceList)
                     {
-                        method = func;
-                        if (null != method)
+                        if (null != func)
                         {
-                            method(deviceType, callbackInfo);
+                            func(deviceType, callbackInfo);
                         }
                     }
                 }
             }
             catch (Exception e)
             {
-                exception = e;
-                SharedInstance.AppLog.Write(exception.ToString());
+                SharedInstance.AppLog.Write(e.ToString());
             }
             finally
             {

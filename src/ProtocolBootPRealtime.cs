@@ -19,7 +19,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             object[] parm = (object[])threadParm;
             DetectDeviceType detectType = (DetectDeviceType)parm[(int)ThreadParmRealtimeDetectDevice.DetectDeviceType];
-            if ((int)DetectDeviceType.Camera == ((int)detectType & (int)DetectDeviceType.Camera))
+            if (DetectDeviceType.Camera == (detectType & DetectDeviceType.Camera))
             {
                 m_realtimeDetectCam = new BootpCamera(m_pSocket);
             }
