@@ -173,9 +173,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int         nWkPingCnt;
 
 
-            PingData[] wkPingDataArry = pingDataArry;
             // A null or empty array leaves the sync objects untouched and starts no thread.
-            if (null == wkPingDataArry || 0 == wkPingDataArry.Length)
+            if (null == pingDataArry || 0 == pingDataArry.Length)
             {
                 return;
             }
@@ -210,16 +209,14 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
                 // Start threads.
                 i = 0;
-                wkPingDataArry = pingDataArry;
-                if (0 < wkPingDataArry.Length)
+                if (0 < pingDataArry.Length)
                 {
                     do
                     {
-                        pingThreadArry[i].Start(wkPingDataArry[i]);
+                        pingThreadArry[i].Start(pingDataArry[i]);
                         ++i;
-                        wkPingDataArry = pingDataArry;
                     }
-                    while (i < wkPingDataArry.Length);
+                    while (i < pingDataArry.Length);
                 }
 
 
@@ -302,8 +299,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             System.Net.NetworkInformation.Ping  pinger      = null;
             byte[]          byteWk;
-            int             pingCnt;
-            int             nRetCode;
+            int             nByteIndex;
+            int             nAddrSum;
 
             if (null == ipAddress)
             {
@@ -314,22 +311,21 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             // unspecified address for IPv4 and IPv6 alike.
             byteWk = ipAddress.GetAddressBytes();
 
-            nRetCode = 0;
-            pingCnt = 0;
+            nAddrSum = 0;
+            nByteIndex = 0;
             int cnt = byteWk.Length;
             if(0 < cnt)
             {
                 do
                 {
-                    byte b = byteWk[pingCnt];
-                    nRetCode += b;
-                    ++pingCnt;
+                    nAddrSum += byteWk[nByteIndex];
+                    ++nByteIndex;
                 }
-                while(pingCnt < cnt);
+                while(nByteIndex < cnt);
             }
 
 
-            if (0 == nRetCode)
+            if (0 == nAddrSum)
             {
                 // address 0.0.0.0 is ignored.
                 return (2002);
@@ -527,8 +523,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             PingData        pingData;
             bool            bHasMutexLock;
 
-            Exception exceptObj = null;
-
             // Blocks until Ping(ref PingData[], int) releases slots; the semaphore must already
             // exist when the thread starts.
             s_pingSemaphore.WaitOne();      //  Wait lock.
@@ -565,22 +559,17 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     pingData.Result  =  200;
                 }
-                int    nWkIcmpState = pinger.m_nIcmpState;
-                pingData.IcmpState = nWkIcmpState;
+                pingData.IcmpState = pinger.m_nIcmpState;
 
-                ((IDisposable)pinger).Dispose();
+                pinger.Dispose();
             }
             catch(Exception e)
             {
                 // An exception leaves Result at 2001 and IcmpState at -1; it is logged rather than
                 // rethrown so the thread ends and Join returns.
-                exceptObj   =   e;
-
-                object[] param = new object[2];
-                param[0]       = AcCommon.ConvertIp.ToString(pingData.IpAddr);
-                param[1]       = exceptObj.Message;
                 AcCommon.SharedInstance.AppLog.Write(string.Format("Ping Start.{0:s} text:={1:s}"
-                                                                  ,param
+                                                                  ,AcCommon.ConvertIp.ToString(pingData.IpAddr)
+                                                                  ,e.Message
                                                                   ));
             }
             finally
