@@ -71,9 +71,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     // order of ChangeDirectory and DownloadFile matters.
                     ret = ftpClient.DownloadFile(ftpFile, localPathFile, true);
                 }
-                catch (Exception been)
+                catch (Exception ex)
                 {
-                    m_strLastOsErr = been.Message;
+                    m_strLastOsErr = ex.Message;
                     // Disconnect also runs again in finally, so on an exception it is called
                     // twice.
                     ftpClient.Disconnect();
@@ -157,9 +157,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     ret = ftpClient.UploadFile(localPathFile, ftpSaveFile, false);
                     ftpStatusCode = ret;
                 }
-                catch (Exception been)
+                catch (Exception ex)
                 {
-                    m_strLastOsErr = been.Message;
+                    m_strLastOsErr = ex.Message;
                     // Unlike GetFile, a failure here falls through so that Disconnect runs once in
                     // finally and the 2001 code reaches the IsSuccess check below.
                     ret = 2001;
@@ -319,8 +319,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 ftpReq.ReadWriteTimeout = TimeoutRecv;
                 ftpReq.Credentials = new NetworkCredential(UserName, Password);
-                bool bPass = m_bPassive;
-                ftpReq.UsePassive = bPass;
+                ftpReq.UsePassive = m_bPassive;
                 // KeepAlive is false, so each request opens and closes its own control connection.
                 ftpReq.KeepAlive = false;
                 if (null != Proxy)
@@ -328,10 +327,10 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     ftpReq.Proxy = Proxy;
                 }
             }
-            catch (NotSupportedException been)
+            catch (NotSupportedException nse)
             {
                 ret = 2004;
-                m_strLastOsErr = been.Message;
+                m_strLastOsErr = nse.Message;
             }
             catch (ArgumentNullException ane)
             {

@@ -68,7 +68,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         private int m_nTimeoutSend;
         private int m_nTimeoutRecv;
         private int m_nFtpPortNo;
-        private IPAddress m_nIPAddr;
+        private IPAddress m_IPAddr;
         private int m_iRetValue;
         private bool m_bLoggedIn;
         private string m_sReply;
@@ -90,14 +90,14 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </summary>
         public IPAddress Host
         {
-            get { return m_nIPAddr; }
+            get { return m_IPAddr; }
             set
             {
                 if (null == value)
                 {
                     throw new ArgumentNullException("newHost");
                 }
-                m_nIPAddr = value;
+                m_IPAddr = value;
                 // m_BaseUri is rebuilt whenever the address changes, so it always names the
                 // current host.
                 m_BaseUri = new Uri(Uri.UriSchemeFtp + Uri.SchemeDelimiter + ConvertIp.ToString(value.GetAddressBytes()));
@@ -161,7 +161,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         #endregion Public Property
 
         #region Public Constructor
-        /// <summary>FtpClient2クラスを、指定したホームアドレスとFTPサーバポートで初期化します。
+        /// <summary>ProtocolFtpExtクラスを、指定したホームアドレスとFTPサーバポートで初期化します。
         /// 新しいインスタンスを作成します。
         /// </summary>
         /// <param name="nIPAddr">Ip address of FTP server.  FTPサーバのIPアドレス</param>
@@ -197,7 +197,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
         }
         /// <summary>
-        /// ProtocolFTPクラスを、指定したホームアドレスとパスワードで初期化します。
+        /// ProtocolFtpExtクラスを、指定したホームアドレスとパスワードで初期化します。
         /// 新しいインスタンスを作成します。
         /// IPの標準ポートを21で初期化します。
         /// </summary>
@@ -229,7 +229,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
         }
 
-        /// <summary>FtpClient2クラスを、指定したホームアドレスとFTPサーバポートで初期化します。
+        /// <summary>ProtocolFtpExtクラスを、指定したホームアドレスとFTPサーバポートで初期化します。
         /// 新しいインスタンスを作成します。
         /// </summary>
         /// <param name="nIPAddr">ホームアドレス</param>
@@ -259,7 +259,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
         }
         /// <summary>
-        /// ProtocolFTPクラスを、指定したホームアドレスとパスワードで初期化します。
+        /// ProtocolFtpExtクラスを、指定したホームアドレスとパスワードで初期化します。
         /// 新しいインスタンスを作成します。
         /// IPの標準ポートを21で初期化します。
         /// </summary>
@@ -289,7 +289,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 if (!bResult) base.Dispose(true);
             }
         }
-        /// <summary>FtpClient2クラスを、指定したホームアドレスとFTPサーバポートで初期化します。
+        /// <summary>ProtocolFtpExtクラスを、指定したホームアドレスとFTPサーバポートで初期化します。
         /// 新しいインスタンスを作成します。
         /// </summary>
         /// <param name="ipAddr">ip address</param>
@@ -318,7 +318,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
         }
         /// <summary>
-        /// ProtocolFTPクラスを、指定したホームアドレスとパスワードで初期化します。
+        /// ProtocolFtpExtクラスを、指定したホームアドレスとパスワードで初期化します。
         /// 新しいインスタンスを作成します。
         /// IPの標準ポートを21で初期化します。
         /// </summary>
@@ -401,7 +401,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             // 前処理
             //---------------------------
             string strFtpCommand = null;
-            System.Exception ex = null;
             m_strLastOsErr = string.Empty;
 
             //---------------------------
@@ -448,9 +447,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     return m_iRetValue;
                 }
             }
-            catch (System.Exception e)
+            catch (System.Exception ex)
             {
-                ex = e;
                 WriteLog(this.BaseUri, ex);
                 return 2001;
             }
@@ -474,7 +472,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             //---------------------------
             string strFtpCommand;
             int nRc;
-            System.Exception ex = null;
             // Checked before the Host setter, so a null address returns 2002 instead of throwing.
             // Connect() on an instance built without an address reaches this path.
             if (ipAddr == null)
@@ -506,9 +503,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 m_objClientSocket.Connect(tempIPEndpoint);
             }
-            catch (System.Exception e)
+            catch (System.Exception ex)
             {
-                ex = e;
                 m_strLastOsErr = "Cannot connect to remote server" + ex.Message;
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, "Ftp connect.", m_iRetValue, m_strLastOsErr));
                 Cleanup();
@@ -603,9 +599,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns>プロトコルアダプタの処理結果</returns>
         public int Connect(Int64 nIpAddr, string strUser, string strPass)
         {
-            IPAddress ipAddr = new IPAddress(nIpAddr);
-            int nFtpPortNo = m_nFtpPortNo;
-            return Connect(ipAddr, nFtpPortNo, strUser, strPass);
+            return Connect(new IPAddress(nIpAddr), m_nFtpPortNo, strUser, strPass);
         }
         /// <summary>
         /// FTPサーバへ接続する
@@ -616,9 +610,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns>プロトコルアダプタの処理結果</returns>
         public int Connect(Int32 nIpAddr, string strUser, string strPass)
         {
-            IPAddress ipAddr = new IPAddress(Network.IntIPv4AddrToByteArry(nIpAddr));
-            int nFtpPortNo = m_nFtpPortNo;
-            return Connect(ipAddr, nFtpPortNo, strUser, strPass);
+            return Connect(new IPAddress(Network.IntIPv4AddrToByteArry(nIpAddr)), m_nFtpPortNo, strUser, strPass);
         }
 
         /// <summary>
@@ -627,11 +619,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns>プロトコルアダプタの処理結果</returns>
         public int Connect()
         {
-            IPAddress ipAddr = this.m_nIPAddr;
-            int nFtpPortNo = m_nFtpPortNo;
-            string strUser = m_strUserName;
-            string strPass = m_strPassword;
-            return Connect(ipAddr, nFtpPortNo, strUser, strPass);
+            return Connect(this.m_IPAddr, m_nFtpPortNo, m_strUserName, m_strPassword);
         }
         #endregion Public Connect
 
@@ -645,8 +633,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             m_strLastOsErr = string.Empty;
             // CloseConnection returns 2200 when not logged in. That value is passed straight
             // through.
-            int nRetc = CloseConnection();
-            return (200 == nRetc) ? (nRetc) : (nRetc);
+            return CloseConnection();
         }
         #endregion Public Disconnect
 
@@ -663,7 +650,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             //---------------------------
             const bool bOK = true;
             string strFtpCommand = null;
-            System.Exception ex = null;
             strFtpCommand = string.Empty;
             m_strLastOsErr = string.Empty;
 
@@ -694,9 +680,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     return m_iRetValue;
                 }
             }
-            catch (System.Exception e)
+            catch (System.Exception ex)
             {
-                ex = e;
                 m_strLastOsErr = ex.Message;
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_strLastOsErr));
                 return 2206;
@@ -775,10 +760,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 return 2200; //"通信していない"
             }
-            Socket socData = m_pPassiveSocket;
             // The data connection is closed before QUIT, and no completion reply is read for it
             // here.
-            if (null != socData && socData.Connected)
+            if (null != m_pPassiveSocket && m_pPassiveSocket.Connected)
             {
                 m_pPassiveSocket.Close();
             }
@@ -823,10 +807,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int nRc;
             FileStream fs = null;
             int nCmd;
-            System.Exception ex;
 
             strFtpCommand = string.Empty;
-            ex = null;
             m_strLastOsErr = string.Empty;
 
             //---------------------------
@@ -965,9 +947,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     }
                 }
             }
-            catch (System.Exception e)
+            catch (System.Exception ex)
             {
-                ex = e;
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, ex.ToString()));
                 if (null != fs)
                 {
@@ -1046,7 +1027,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int nResumePos = 0;
             FileStream fsUpload = null;
             int nBytes;
-            System.Exception ex = null;
 
             strFtpCommand = string.Empty;
             m_strLastOsErr = string.Empty;
@@ -1110,9 +1090,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         return nRc;
                     }
                 }
-                catch (System.Exception e)
+                catch (System.Exception ex)
                 {
-                    ex = e;
                     m_strLastOsErr = ex.Message;
                     AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, "", m_iRetValue, m_strLastOsErr));
                     CloseDataSocket(m_pPassiveSocket);
@@ -1376,9 +1355,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             char[] szSeparators;
             int nSize;
 
-            System.Exception retEx = null;
-            SocketException exSocket = null;
-            retEx = null;
             m_strLastOsErr = string.Empty;
 
             // When Module1.ft is IntPtr.Zero nothing is read. The empty result makes ReadReply
@@ -1451,17 +1427,15 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     }
                 }
             }
-            catch (System.Net.Sockets.SocketException se)
+            catch (System.Net.Sockets.SocketException exSocket)
             {
                 // A receive timeout (TimeoutRecv milliseconds) surfaces here. The empty string
                 // makes ReadReply fail, and callers report their own code with FtpStateCode 0.
-                exSocket = se;
                 m_strLastOsErr = exSocket.Message;
                 return string.Empty;
             }
-            catch (System.Exception e)
+            catch (System.Exception retEx)
             {
-                retEx = e;
                 m_strLastOsErr = retEx.Message;
                 return string.Empty;
             }
@@ -1477,7 +1451,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             // The one shared 512-byte buffer serves control reads, data reads and file reads. A
             // single instance must therefore not run two operations at once.
             m_aBuffer = new byte[(int)MaxSize.BlockSize];
-            m_nIPAddr = null;
+            m_IPAddr = null;
             ASCII = Encoding.ASCII;
             m_nFtpPortNo = 21;
             m_bLoggedIn = false;
@@ -1575,16 +1549,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             }
             else
             {
-                int nRes;
-                if (ReadReply())
-                {
-                    nRes = 1;
-                }
-                else
-                {
-                    nRes = 0;
-                }
-                return (nRes != 0) ? (true) : (false);
+                return ReadReply();
             }
         }
         /// <summary>
@@ -1598,7 +1563,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             #region 初期化子
             int[] pasv = new int[6];
             #endregion
-            System.Exception ex;
             string strFtpCommand = "PASV";
 
             if (!SendCommand(strFtpCommand))
@@ -1675,9 +1639,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         i++;
                         dwData = new System.Text.StringBuilder();
                     }
-                    catch (System.Exception e)
+                    catch (System.Exception ex)
                     {
-                        ex = e;
                         m_strLastOsErr = string.Concat("Malformed PASV reply: ", m_sReply, "errTxt:", ex.Message);
                         AcCommon.SharedInstance.AppLog.Write(string.Format(null, "IP: {0:s} Cmd:{1:s} FtpStateCode:{2:d} ErrText:{3:s}", this.HostAddress, strFtpCommand, m_iRetValue, m_strLastOsErr));
                         return 2205;
@@ -1705,9 +1668,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 data_socket.Connect(tempIPEndpoint);
             }
-            catch (System.Exception e)
+            catch (System.Exception ex)
             {
-                ex = e;
                 m_strLastOsErr = "Cannot connect to remote server. .NET Err Text:" + ex.Message;
                 data_socket.Close();
                 AcCommon.SharedInstance.AppLog.Write(string.Format(null, "Cmd:{0:s} FtpStateCode:{1:d} ErrText:{2:s}", "Ftp connect.", m_iRetValue, m_strLastOsErr));

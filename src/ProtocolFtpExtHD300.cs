@@ -58,7 +58,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     // This clears only 512 bytes, while the Receive call below uses
                     // m_aBuffer.Length. The two only match when the buffer is 512 bytes long.
-                    Array.Clear(m_aBuffer, 0, 512);
+                    Array.Clear(m_aBuffer, 0, (int)MaxSize.BlockSize);
                     m_iBytes = ReceiveReply();
                     strDecodeMes = ASCII.GetString(m_aBuffer, 0, m_iBytes);
                     m_sMes += strDecodeMes;

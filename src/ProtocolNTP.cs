@@ -236,7 +236,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
         //--------------------------------------------------------------------------------
         /// <summary>
-        /// TellMeTime : get time information timeInfo(ref parameter) from NTP server
+        /// RequestTimeInfo : get time information timeInfo(ref parameter) from NTP server
         /// ref   :LI 2bit : 0=No warning, 1=the last manute has 61 seconds, 2=last_minute having 59 seconds, 3 = alarm or the unsynchronized state. 
         /// ref   :VN 2bit : VN represents the NTP version.
         /// </summary>

@@ -510,11 +510,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             int nCommState = (int)eErrorCode.Success;
             string strRelPathWork;
             WebRequest wqWebReq;
-            NotSupportedException nspEx = null;
-            ArgumentNullException anpEx = null;
-            System.Security.SecurityException sesEx = null;
-            UriFormatException ufpEx = null;
-            Exception exEx = null;
             try
             {
                 // Throws NullReferenceException on a null path. That is caught below as
@@ -550,33 +545,28 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 //正常に終了
 
             }
-            catch (NotSupportedException nspEx1)
+            catch (NotSupportedException nspEx)
             {
-                nspEx = nspEx1;
                 nCommState = (int)eErrorCode.ProtocolNotSupported;
                 m_strLastOsErr = nspEx.Message;
             }
-            catch (ArgumentNullException anpEx1)
+            catch (ArgumentNullException anpEx)
             {
-                anpEx = anpEx1;
                 nCommState = (int)eErrorCode.BadParameter;
                 m_strLastOsErr = anpEx.Message;
             }
-            catch (System.Security.SecurityException sesEx1)
+            catch (System.Security.SecurityException sesEx)
             {
-                sesEx = sesEx1;
                 nCommState = (int)eErrorCode.PermitNone;
                 m_strLastOsErr = sesEx.Message;
             }
-            catch (UriFormatException ufpEx1)
+            catch (UriFormatException ufpEx)
             {
-                ufpEx = ufpEx1;
                 nCommState = (int)eErrorCode.ErrHostName;
                 m_strLastOsErr = ufpEx.Message;
             }
-            catch (Exception exEx1)
+            catch (Exception exEx)
             {
-                exEx = exEx1;
                 nCommState = (int)eErrorCode.InternalError;
                 m_strLastOsErr = exEx.Message;
             }
