@@ -284,14 +284,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     strHost = "127.0.0.1";
                 }
-                Uri uri = new Uri(strUriScheme + Uri.SchemeDelimiter + strHost);
-                m_BaseUri = uri;
+                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + strHost);
                 m_Proxy = null;
                 // No port argument is given, so the port is taken from the parsed Uri. That is
                 // either the one written as "host:port" or the scheme default, such as 80 for http
                 // or 21 for ftp.
-                int nPortNo = uri.Port;
-                m_nPortNo = nPortNo;
+                m_nPortNo = m_BaseUri.Port;
                 m_nTimeoutSend = nTimeout;
                 m_nTimeoutRecv = nTimeout;
                 m_UserName = strUser;
@@ -325,8 +323,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 // The int is turned into four address bytes before the IPAddress is made. The byte
                 // order is whatever Network.IntIPv4AddrToByteArry produces.
-                IPAddress uri = new IPAddress(Network.IntIPv4AddrToByteArry(nIPv4Addr));
-                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + uri);
+                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + new IPAddress(Network.IntIPv4AddrToByteArry(nIPv4Addr)));
                 m_Proxy = null;
                 m_nPortNo = nPortNo;
                 m_nTimeoutSend = nTimeout;
@@ -359,11 +356,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             bool bNoErr = false;
             try
             {
-                IPAddress uri = new IPAddress(Network.IntIPv4AddrToByteArry(nIPv4Addr));
-                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + uri);
+                m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + new IPAddress(Network.IntIPv4AddrToByteArry(nIPv4Addr)));
                 m_Proxy = null;
-                int nPortNo = m_BaseUri.Port;
-                m_nPortNo = nPortNo;
+                m_nPortNo = m_BaseUri.Port;
                 m_nTimeoutSend = nTimeout;
                 m_nTimeoutRecv = nTimeout;
                 m_UserName = strUser;
@@ -433,8 +428,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 m_BaseUri = new Uri(strUriScheme + Uri.SchemeDelimiter + ((System.Net.Sockets.AddressFamily.InterNetworkV6 == iPAddr.AddressFamily) ? "[" + iPAddr + "]" : iPAddr.ToString()));
                 m_Proxy = null;
-                int nPortNo = m_BaseUri.Port;
-                m_nPortNo = nPortNo;
+                m_nPortNo = m_BaseUri.Port;
                 m_nTimeoutSend = nTimeout;
                 m_nTimeoutRecv = nTimeout;
                 m_UserName = strUser;
@@ -466,15 +460,12 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 m_Proxy = null;
                 if (null != m_BaseUri)
                 {
-                   int nPortNo = m_BaseUri.Port;
-                    m_nPortNo = nPortNo;
+                    m_nPortNo = m_BaseUri.Port;
                 }
-                m_nTimeoutSend = 15 * 1000;
-                m_nTimeoutRecv = 15 * 1000;
-                string strUser = String.Empty;
-                m_UserName = strUser;
-                string strPass = String.Empty;
-                m_UserPass = strPass;
+                m_nTimeoutSend = (int)eTimeout.Default;
+                m_nTimeoutRecv = (int)eTimeout.Default;
+                m_UserName = String.Empty;
+                m_UserPass = String.Empty;
                 m_strLastOsErr = String.Empty;
                 bNoErr = true;
             }
@@ -657,7 +648,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             //HttpWebRequestセッションの切断
             if (null != webSendRes)
             {
-                (webSendRes).Close();
+                webSendRes.Close();
             }
 
             return (nRet);
@@ -1215,8 +1206,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             get
             {
-                object t = m_Response;
-                if ((null != t) && (typeof(byte[]) == t.GetType()))
+                if ((null != m_Response) && (typeof(byte[]) == m_Response.GetType()))
                 {
                     return (byte[])m_Response;
                 }
@@ -1231,8 +1221,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             get
             {
-                object t = m_Response;
-                if ((null != t) && (typeof(string) == t.GetType()))
+                if ((null != m_Response) && (typeof(string) == m_Response.GetType()))
                 {
                     return (string)m_Response;
                 }
@@ -1247,10 +1236,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             get
             {
-                object t = m_Response;
                 // An exact type match on Bitmap. An Image from FromStream that is another type,
                 // such as Metafile, gives null here.
-                if ((null != t) && (typeof(Bitmap) == t.GetType()))
+                if ((null != m_Response) && (typeof(Bitmap) == m_Response.GetType()))
                 {
                     return (Bitmap)m_Response;
                 }
