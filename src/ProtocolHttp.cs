@@ -41,7 +41,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         private string m_strHdrRefer;
         private string m_strHdrAcceptLang;
         private string m_strHdrAcceptEncoding;
-        private string m_strHdeConnection;
+        private string m_strHdrConnection;
         private int m_nRetryCnt;
         private int m_nRetryInterval;
 
@@ -50,7 +50,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// partly built object before the exception propagates.
         /// </summary>
         public ProtocolHttp(IPAddress iPAddr, int nPortNo, string strUser, string strPass) :
-            base(Uri.UriSchemeHttp, iPAddr, nPortNo, 15000, strUser, strPass)
+            base(Uri.UriSchemeHttp, iPAddr, nPortNo, (int)eTimeout.Default, strUser, strPass)
         {
             bool bSuccessConstructor = false;
             try
@@ -68,7 +68,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         }
 
         public ProtocolHttp(int nIP, int nPortNo, string strUser, string strPass) :
-            base(Uri.UriSchemeHttp, nIP, nPortNo, 15000, strUser, strPass)
+            base(Uri.UriSchemeHttp, nIP, nPortNo, (int)eTimeout.Default, strUser, strPass)
         {
             bool bSuccessConstructor = false;
             try
@@ -104,7 +104,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         }
 
         public ProtocolHttp(string strHost, int nPortNo, string strUser, string strPass)
-            : base(Uri.UriSchemeHttp, strHost, nPortNo, 15000, strUser, strPass)
+            : base(Uri.UriSchemeHttp, strHost, nPortNo, (int)eTimeout.Default, strUser, strPass)
         {
             bool bSuccessConstructor = false;
             try
@@ -194,11 +194,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             get
             {
-                return m_strHdeConnection;
+                return m_strHdrConnection;
             }
             set
             {
-                m_strHdeConnection = value;
+                m_strHdrConnection = value;
             }
         }
 
@@ -265,19 +265,15 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             int ret;
             byte[] bytesRet = null;
-            string strDestPathFile = null;
+            string strDestPathFile = String.Empty;
             string strPassword = null;
-            bytesRet = null;
-            strDestPathFile = String.Empty;
-            String strStorePath = String.Empty;
 
             ret = HttpGet(relPath, ref httpState, ref bytesRet, ref strDestPathFile, ref strPassword);
             if (200 != ret)
             {
                 return ret;
             }
-            char[] cArr = System.Text.Encoding.UTF8.GetChars(bytesRet);
-            strResponse = new string(cArr);
+            strResponse = new string(System.Text.Encoding.UTF8.GetChars(bytesRet));
             return 200;
         }
 
@@ -288,13 +284,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             int ret;
             byte[] recvBytes = null;
-            string strDestPathFile = null;
+            string strDestPathFile = String.Empty;
             int httpState = 0;
             string strpassword = null;
-
-            recvBytes = null;
-            strDestPathFile = String.Empty;
-            String strStorePath = String.Empty;
 
             ret = HttpGet(relPath, ref httpState, ref recvBytes, ref strDestPathFile, ref strpassword);
             if (200 != ret)
@@ -507,22 +499,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </summary>
         protected void InitMember()
         {
-            String strSendKindBody, strSendKindBody_removeBoundary, strAccept, strRefer, strAcceptLang, strAcceptEncoding;
-            strSendKindBody =
-            strSendKindBody_removeBoundary =
-            strAccept =
-            strRefer =
-            strAcceptLang =
-            strAcceptEncoding = string.Empty;
-            m_strAccept = strAccept;
-            strRefer = string.Empty;
-            m_strHdrRefer = strRefer;
-            strAcceptLang = string.Empty;
-            m_strHdrAcceptLang = strAcceptLang;
-            strAcceptEncoding = string.Empty;
-            m_strHdrAcceptEncoding = strAcceptEncoding;
-            strSendKindBody = string.Empty;
-            m_strHdeConnection = strSendKindBody;
+            m_strAccept = string.Empty;
+            m_strHdrRefer = string.Empty;
+            m_strHdrAcceptLang = string.Empty;
+            m_strHdrAcceptEncoding = string.Empty;
+            m_strHdrConnection = string.Empty;
             m_nRetryCnt = 0;
             m_nRetryInterval = 0;
         }
@@ -557,8 +538,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     // for a 401 challenge.
                     hReq.PreAuthenticate = true;
                 }
-                string strAccept = m_strAccept;
-                if (!String.IsNullOrEmpty(strAccept))
+                if (!String.IsNullOrEmpty(m_strAccept))
                 {
                     hReq.Accept = m_strAccept;
                 }
@@ -576,9 +556,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 {
                     hReq.Headers.Add("Accept-Encoding:" + m_strHdrAcceptEncoding);
                 }
-                if (!String.IsNullOrEmpty(m_strHdeConnection))
+                if (!String.IsNullOrEmpty(m_strHdrConnection))
                 {
-                    hReq.Connection = m_strHdeConnection;
+                    hReq.Connection = m_strHdrConnection;
                 }
                 if (null != Proxy)
                 {
@@ -617,7 +597,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             string strUserPass, szBase64Text;
             strUserPass = userName + ":" + password;
             szBase64Text = Convert.ToBase64String(Encoding.ASCII.GetBytes(strUserPass));
-            return string.Format(null, "{0:s} {1:s}", new object[] { "Basic", szBase64Text });
+            return string.Format(null, "{0:s} {1:s}", "Basic", szBase64Text);
         }
 
         /// <summary>
@@ -635,13 +615,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             if (ContentType.None == httpCont.ContentType)
             {
                 strContHeader.Append(string.Format(null, "Content-Disposition: form-data; name=\"{0:s}\"{1:s}",
-                    new object[] { httpCont.ContentName, "\r\n" }));
+                    httpCont.ContentName, "\r\n"));
             }
             else if ((ContentType.BinFile == httpCont.ContentType) ||
                     (ContentType.ZipFile == httpCont.ContentType) || (ContentType.ZipFileNoContents == httpCont.ContentType))
             {
                 strContHeader.Append(string.Format(null, "Content-Disposition: form-data; name=\"{0:s}\"; filename=\"{1:s}\"{2:s}",
-                    new object[] { httpCont.ContentName, httpCont.ContentData, "\r\n" }));
+                    httpCont.ContentName, httpCont.ContentData, "\r\n"));
             }
             else
             {
@@ -700,8 +680,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </summary>
         protected int SendSplit(HttpWebRequest reqHttp, Stream httpFileStream, string sendData, ref int nHttpState, ref string strResponse)
         {
-            const bool c_notNullOrEmpty = true;
-            if ((string.IsNullOrEmpty(sendData) == c_notNullOrEmpty))
+            if (string.IsNullOrEmpty(sendData))
             {
                 return 200;
             }
@@ -765,11 +744,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     nHttpState = nRetCode;
                     // 2001 from GetProtocolStatusCode means no HTTP status was available. A
                     // timeout becomes 14, and other failures report the WebExceptionStatus number.
-                    if (nRetCode == 2001)
+                    if (nRetCode == (int)eErrorCode.InternalError)
                     {
                         if (WebExceptionStatus.Timeout == we.Status)
                         {
-                            nRetCode = 14;
+                            nRetCode = (int)WebExceptionStatus.Timeout;
                         }
                         else
                         {

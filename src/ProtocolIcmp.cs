@@ -67,7 +67,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             try
             {
-                m_nTimeout = 15000;
+                m_nTimeout = (int)eTimeout.Default;
 
             }
             catch
@@ -421,7 +421,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         public int Ping(System.Net.IPAddress ipAddress)
         {
             // Uses a fixed 15000 ms, not the Timeout property.
-            return (Ping(ipAddress, 15000));
+            return (Ping(ipAddress, (int)eTimeout.Default));
         }
 
 
@@ -499,7 +499,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
             System.Net.IPAddress ipAddress = new IPAddress(Network.IntIPv4AddrToByteArry(ipV4Address));
             // Uses a fixed 15000 ms, not the Timeout property.
-            nRetCode = Ping(ipAddress, 15000);
+            nRetCode = Ping(ipAddress, (int)eTimeout.Default);
 
             return(nRetCode);
         }
@@ -673,7 +673,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             m_nResult   = 2001;
             m_nIcmpState= -1;
             m_nIpAddr   = nIpAddr;
-            m_nTimeout  = 15000;
+            m_nTimeout  = (int)StdProtocolCommon.eTimeout.Default;
             m_parm      =   null;
         }
     }
