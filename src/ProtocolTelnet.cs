@@ -259,9 +259,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             _threadRecvStopFlag = false;
             // The receive thread starts before the socket exists. It idles while _telsts is None,
             // so it must not be moved after the state change below.
-            var threadRecv = new Thread(new ThreadStart(ThreadRecvPacket));
-            _threadRecv = threadRecv;
-            threadRecv.Start();
+            _threadRecv = new Thread(new ThreadStart(ThreadRecvPacket));
+            _threadRecv.Start();
             _socket = new TcpClient(AddressFamily.InterNetwork);
             try
             {
@@ -459,8 +458,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="password">認証パスワード</param>
         public int Connect(IPAddress iPv4Addr, int portNo, int timeout, string userName, string password)
         {
-            string strDmyConnectText = null;
-            strDmyConnectText = String.Empty;           //初期化
+            string strDmyConnectText = String.Empty;
             return Connect(iPv4Addr, portNo, timeout, userName, password, String.Empty, ref strDmyConnectText);
         }
         /// <summary>
@@ -473,11 +471,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="password">認証パスワード</param>
         public int Connect(int iPv4Addr, int portNo, int timeout, string userName, string password)
         {
-            string strDmyConnectText = null;        //初期化は後ほど
+            string strDmyConnectText = String.Empty;
             var ip = new IPAddress(Network.IntIPv4AddrToByteArry(iPv4Addr));
-            var pwd = password;
-            strDmyConnectText = String.Empty;       //初期化
-            return Connect(ip, portNo, timeout, userName, pwd, String.Empty, ref strDmyConnectText);
+            return Connect(ip, portNo, timeout, userName, password, String.Empty, ref strDmyConnectText);
         }
         /// <summary>
         /// Telnet接続
@@ -488,11 +484,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="password">認証パスワード</param>
         public int Connect(int iPv4Addr, int timeout, string userName, string password)
         {
-            string strDmyConnectText = null;        //初期化は後ほど
+            string strDmyConnectText = String.Empty;
             var ip = new IPAddress(Network.IntIPv4AddrToByteArry(iPv4Addr));
-            var pwd = password;
-            strDmyConnectText = String.Empty;       //初期化
-            return Connect(ip, 23, timeout, userName, pwd, String.Empty, ref strDmyConnectText);
+            return Connect(ip, 23, timeout, userName, password, String.Empty, ref strDmyConnectText);
         }
         /// <summary>
         /// Telnet接続
@@ -502,10 +496,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <param name="password">認証パスワード</param>
         public int Connect(int iPv4Addr, string userName, string password)
         {
-            string strDmyConnectText = null;        //初期化は後ほど
+            string strDmyConnectText = String.Empty;
             var ip = new IPAddress(Network.IntIPv4AddrToByteArry(iPv4Addr));
-            strDmyConnectText = String.Empty;       //初期化
-            return Connect(ip, 23, 10000, userName, password, String.Empty, ref strDmyConnectText);
+            return Connect(ip, 23, (int)MaxSize.DefaultTimeoutConnect, userName, password, String.Empty, ref strDmyConnectText);
         }
         //--------------------
         /// <summary>
@@ -515,14 +508,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <remarks></remarks>
         public Boolean IsConnected()
         {
-            Boolean btrCon= true;
             var socket = _socket;
             if (null == socket)
             {
                 return false;       // 未接続
             }
             // CmdProgress counts as connected without checking socket.Connected.
-            if (((btrCon == socket.Connected) && (StateTelnet.CmdReady == _telsts)) ||
+            if (((true == socket.Connected) && (StateTelnet.CmdReady == _telsts)) ||
                 (StateTelnet.CmdProgress == _telsts))
             {
                 // is connected
@@ -1051,7 +1043,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             //=====
             // IAC + WILL + オプション
             byte[] optionArry;
-            TelnetOption telnetOption;
             DateTime dtStart, dtCheck;
             int nRes;
             bool bRes;
@@ -1082,8 +1073,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 lock (_telnetOption)
                 {
-                    telnetOption = _telnetOption;
-                    bRes = telnetOption._responsed;
+                    bRes = _telnetOption._responsed;
                 }
                 if (btrCon == bRes)
                 {
@@ -1105,7 +1095,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             //=====
             List<byte> sendArray = new List<byte>();
 
-            TelnetOption telnetOption;
             DateTime dtStart, dtCheck;
             // IAC SB
             sendArray.Add(0xff);
@@ -1137,8 +1126,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             {
                 lock (_telnetOption)
                 {
-                    telnetOption = _telnetOption;
-                    bool bRes = telnetOption._responsed;
+                    bool bRes = _telnetOption._responsed;
                     if (btrCon == bRes)
                         break;
                 }
@@ -1185,7 +1173,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                         continue;
                     }
                     // ネゴシエーションの判定
-                    if ((byte)OptionTelnet.Max == recvBuff[0])
+                    if (0xff == recvBuff[0])
                     {
                         // ネゴシエーション実行
                         DoNegotiation(recvBuff);
@@ -1211,7 +1199,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             try
             {
-                var sz = ((TcpClient)ar.AsyncState).Client.EndSend(ar);
+                ((TcpClient)ar.AsyncState).Client.EndSend(ar);
             }
             catch (Exception ex)
             {
@@ -1233,7 +1221,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         {
             const bool locked = true;
             // 2 is LockType.Max, which has no event, so such requests are ignored.
-            if (2 <= (int)lockType)
+            if (LockType.Max <= lockType)
             {
                 return;
             }
@@ -1266,11 +1254,9 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             arry = Encoding.ASCII.GetBytes(strText);
             // NULLの付与
             Array.Resize<byte>(ref arry, (arry.Length + 1));
-            byte[] tmpArry = arry;
-            tmpArry[(tmpArry.Length - 1)] = 0x00;
+            arry[(arry.Length - 1)] = 0x00;
             //---
-            int nSendRes = Send(arry);
-            return nSendRes;
+            return Send(arry);
         }
         //--------------------
         /// <summary>
@@ -1742,8 +1728,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
             sptpos = 0;
             byte byData;
-            byte[] bufCmp = buf;
-            if (null == bufCmp)
+            if (null == buf)
             {
                 // Returns ILLEGAL without touching the array when given null, so the caller's
                 // buffer stays null.
@@ -1752,11 +1737,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             Boolean escape = false;
 
             selpos = 0;
-            if (0 < bufCmp.Length)
+            if (0 < buf.Length)
             {
                 do
                 {
-                    byData = bufCmp[selpos];
+                    byData = buf[selpos];
                     if (escchar == byData)
                     {
                         escape = true;
@@ -1819,7 +1804,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                     // エスケープ中は続く1バイトを読み飛ばす
                                     if (false == escape)
                                     {
-                                        bufCmp[sptpos] = byData;
+                                        buf[sptpos] = byData;
                                         sptpos += 1;
                                     }
                                     else
@@ -1837,7 +1822,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                     // エスケープ中は除去
                                     if (false == escape)
                                     {
-                                        bufCmp[sptpos] = byData;
+                                        buf[sptpos] = byData;
                                         sptpos += 1;
                                     }
                                     break;
@@ -1846,7 +1831,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                 {
                                     if (false == escape)
                                     {
-                                        bufCmp[sptpos] = byData;
+                                        buf[sptpos] = byData;
                                         sptpos += 1;
                                     }
                                     else
@@ -1854,7 +1839,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                         ++selpos;
                                         // ESC '$' drops the '$' and the next byte. It also drops
                                         // one more byte when that next byte is not a digit.
-                                        if ((selpos < bufCmp.Length) && (numsts != char.IsDigit((char)bufCmp[selpos])))
+                                        if ((selpos < buf.Length) && (numsts != char.IsDigit((char)buf[selpos])))
                                         {
                                             ++selpos;
                                         }
@@ -1865,7 +1850,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                 {
                                     if (false == escape)
                                     {
-                                        bufCmp[sptpos] = byData;
+                                        buf[sptpos] = byData;
                                         sptpos += 1;
                                     }
                                     else
@@ -1873,11 +1858,11 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                         ++selpos;
                                         // ESC '%' drops the '%', then an optional '!' (33), then
                                         // one optional digit.
-                                        if ((selpos < bufCmp.Length) && (33 == bufCmp[selpos]))
+                                        if ((selpos < buf.Length) && (33 == buf[selpos]))
                                         {
                                             ++selpos;
                                         }
-                                        if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
+                                        if ((selpos < buf.Length) && (numsts == char.IsDigit((char)buf[selpos])))
                                         {
                                             ++selpos;
                                         }
@@ -1888,28 +1873,28 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                                 { // ESC [ 数字 ; 数字
                                     if (false == escape)
                                     {
-                                        bufCmp[sptpos] = byData;
+                                        buf[sptpos] = byData;
                                         sptpos += 1;
                                     }
                                     else
                                     {
                                         ++selpos;
-                                        if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
+                                        if ((selpos < buf.Length) && (numsts == char.IsDigit((char)buf[selpos])))
                                         {
                                             ++selpos;
                                         }
-                                        if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
+                                        if ((selpos < buf.Length) && (numsts == char.IsDigit((char)buf[selpos])))
                                         {
                                             ++selpos;
                                         }
-                                        if ((selpos < bufCmp.Length) && (';' == bufCmp[selpos]))
+                                        if ((selpos < buf.Length) && (';' == buf[selpos]))
                                         {
                                             ++selpos;
-                                            if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
+                                            if ((selpos < buf.Length) && (numsts == char.IsDigit((char)buf[selpos])))
                                             {
                                                 ++selpos;
                                             }
-                                            if ((selpos < bufCmp.Length) && (numsts == char.IsDigit((char)bufCmp[selpos])))
+                                            if ((selpos < buf.Length) && (numsts == char.IsDigit((char)buf[selpos])))
                                             {
                                                 ++selpos;
                                             }
@@ -1920,7 +1905,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                             // default出力
                             default:
                                 {
-                                    bufCmp[sptpos] = byData;
+                                    buf[sptpos] = byData;
                                     sptpos += 1;
                                     break;
                                 }
@@ -1935,8 +1920,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     // still being scanned. Example: "A ESC [ 3 1 m B" becomes "AB", since the '['
                     // case consumes up to two digits, an optional ';' and up to two more digits,
                     // and the step below skips the final letter.
-                    bufCmp = buf;
-                } while (selpos < bufCmp.Length);//-----ここまで
+                } while (selpos < buf.Length);//-----ここまで
             }
 
             // 配列は縮小する。
@@ -2019,15 +2003,13 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
 
                 nCopySize = 0;
                 //--------------
-                byte[] ptrWk;
                 byte[] pBuff;
                 {
                     foreach (var arryRecvBuf in _recvBufList)
                     {
-                        ptrWk = arryRecvBuf;
-                        if (null != ptrWk)
+                        if (null != arryRecvBuf)
                         {
-                            nCopySize = ptrWk.Length + nCopySize;
+                            nCopySize = arryRecvBuf.Length + nCopySize;
                         }
                     }
                     // Null means nothing stored. An empty list and empty chunks give the same
@@ -2049,9 +2031,8 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                     {
                         foreach (var arryRecvBuf in _recvBufList)
                         {
-                            var tmpBuff = arryRecvBuf;
-                            nInfo = tmpBuff.Length;
-                            Array.Copy(tmpBuff, 0, pBuff, nBefCnt, nInfo);
+                            nInfo = arryRecvBuf.Length;
+                            Array.Copy(arryRecvBuf, 0, pBuff, nBefCnt, nInfo);
                             nBefCnt = nInfo + nBefCnt;
                         }
                     }
@@ -2116,7 +2097,6 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
             byte[] workBuf;
 
             char[] endBuf = null;
-            endBuf = null;
             // The CharCode slot must hold a boxed OptionCharset. Any other type makes this cast
             // throw.
             var charset = (OptionCharset)_optionTelnetArry[(int)OptionTelnet.CharCode];
@@ -2164,7 +2144,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                 // ヌル文字を削る
                 if (0 < len)
                 {
-                    var nexnr = 1;
+                    var nextPos = 1;
                     do
                     {
                         byte read1 = srcBuf[i];
@@ -2175,17 +2155,17 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
                             // After a non-NUL byte, the next byte is also taken when it is
                             // non-NUL, so a two-byte character is copied as a unit. Example: 41 00
                             // 42 becomes 41 42.
-                            if (nexnr < len)
-                                if (nul != srcBuf[nexnr])
+                            if (nextPos < len)
+                                if (nul != srcBuf[nextPos])
                                 {
                                     i++;
-                                    nexnr++;
+                                    nextPos++;
                                     workBuf[j] = srcBuf[i];
                                     j++;
                                 }
                         }
                         i++;
-                        nexnr++;
+                        nextPos++;
                     } while (i < len);
                 }
 
