@@ -820,7 +820,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         }
 		
         /// <summary>
-        /// CBlk インスタンスを取得します
+        /// CodeBlock インスタンスを取得します
         /// </summary>
         /// <param name="pBlock">コードブロックのポインタ</param>
         /// <param name="len">コードブロックの全長</param>

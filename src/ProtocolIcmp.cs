@@ -293,7 +293,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         ///     2002 : Address 0.0.0.0, System.ArgumentOutOfRangeException
         ///     2003 : System.Net.NetworkInformation.PingReply.Status != System.Net.NetworkInformation.IPStatus.Success, other exceptions
         /// 
-        /// See Also. m_IcmpState, m_lastErrorText
+        /// See Also. IcmpState, LastErrorText
         /// </returns>
         public int Ping(System.Net.IPAddress ipAddress, int pingTimeout)
         {
@@ -448,7 +448,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         ///     2002 : Address 0.0.0.0, System.ArgumentOutOfRangeException
         ///     2003 : System.Net.NetworkInformation.PingReply.Status != System.Net.NetworkInformation.IPStatus.Success, other exceptions
         /// 
-        /// See Also. m_IcmpState, m_lastErrorText
+        /// See Also. IcmpState, LastErrorText
         /// </returns>
         public int Ping(int ipV4Address, int pingTimeout)
         {
@@ -513,7 +513,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </summary>
         /// <param name="threadParameter">
         /// bject. Must be set PingData.
-        /// ex. pingThreadWork[i].Start(pingDataArry[i]);
+        /// ex. pingThreadArry[i].Start(pingDataArry[i]);
         /// </param>
         static void PingThread(object threadParameter)
         {

@@ -71,7 +71,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// </summary>
         ///
         /// <remarks>
-        /// Nic No to use is stored in SharedData.UseNicNo.
+        /// Nic No to use is stored in SharedInstance.UseNicNo.
         /// </remarks>
         public ProtocolNTP()
         {
