@@ -1559,7 +1559,7 @@ namespace Lorvolin.Bus.AdminConsole.AcProtocol
         /// <returns>プロトコルアダプタの処理結果</returns>
         private int CreateDataSocket(ref Socket socket)
         {
-            int nPasvPort = default(int);
+            int nPasvPort = 0;
             #region 初期化子
             int[] pasv = new int[6];
             #endregion
